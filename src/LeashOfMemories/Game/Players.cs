@@ -1,0 +1,13 @@
+namespace Celeste.Mod.LeashOfMemories.Game;
+
+/// <summary>
+/// None is 2, so default(Players) is P1, not None.
+/// </summary>
+public enum Players
+{
+    P1,
+
+    P2,
+
+    None,
+}

@@ -1,0 +1,27 @@
+using Celeste.Mod.LeashOfMemories.UI;
+
+namespace Celeste.Mod.LeashOfMemories.Game;
+
+public struct TreatCard : ICardData
+{
+    public int Rank { readonly get;
+        set; }
+    public int Value { readonly get;
+        set; }
+    public Card.Suit Suit { readonly get;
+        set; }
+    public Players Owner { readonly get;
+        set; }
+
+    public CardPower Power;
+
+    public Modifier Modifier { readonly get;
+        set; }
+    
+    public int Cost
+    {
+        // Fixed cost; writes through the interface setter are discarded.
+        get => 4;
+        set { }
+    }
+}
