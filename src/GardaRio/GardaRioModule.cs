@@ -1,5 +1,3 @@
-namespace Celeste.Mod.GardaRio;
-
 using Celeste.Mod.galdafen_RivalContest2026.Entities;
 using Celeste.Mod.LeashOfMemories;
 using Celeste.Mod.RivalContest2026.SD46;
@@ -7,6 +5,8 @@ using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+
+namespace Celeste.Mod.GardaRio;
 
 public class GardaRioModule : EverestModule {
     /// <summary>

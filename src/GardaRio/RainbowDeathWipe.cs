@@ -1,5 +1,3 @@
-namespace Celeste.Mod.GardaRio;
-
 using static Celeste.ScreenWipe;
 using static Monocle.Ease;
 using static Monocle.Calc;
@@ -16,7 +14,8 @@ using MonoMod.RuntimeDetour;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Celeste.Mod.Entities;
-using MonoMod.ModInterop;
+
+namespace Celeste.Mod.GardaRio;
 
 [CustomWipe("GardaRio/RainbowDeathWipe")]
 public class RainbowDeathWipe : ScreenWipe {

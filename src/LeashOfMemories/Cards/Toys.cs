@@ -79,7 +79,7 @@ public class SpiritQueen : Toy
 
         // The UI card is rebuilt at the same position so the new modifier is drawn.
         state.UITableau.Remove(originalCard!);
-        state.UITableau.Add(new(originalCard!.Position, card));
+        state.UITableau.Add(new Card(originalCard!.Position, card));
         state.Scene.Remove(originalCard!);
 
         state[Players.P1]?.Tableau.Pop();
@@ -198,7 +198,7 @@ public class EgoQueen : Toy
             if (ui != null)
             {
                 state.UIHand.Remove(ui);
-                state.UIHand.Add(new(ui.Position, recent[i]));
+                state.UIHand.Add(new Card(ui.Position, recent[i]));
             }
 
             state[Players.P1]?.SortedHand.RemoveAt(sortedIndex.GetValueOrDefault());

@@ -69,10 +69,10 @@ public class GameStateManager : Entity
     public override void Added(Scene scene)
     {
         base.Added(scene);
-        scene.Add(UIHand = new DynamicHandManager(Player1));
-        scene.Add(UIPlayArea = new PlayAreaManager(this));
         Add(Player1 = new PlayerManager(this, Players.P1));
         Add(Player2 = new PlayerManager(this, Players.P2));
+        scene.Add(UIHand = new DynamicHandManager(Player1));
+        scene.Add(UIPlayArea = new PlayAreaManager(this));
         scene.Add(P1Discard = new DiscardManager(this, Players.P1));
         scene.Add(P2Discard = new DiscardManager(this, Players.P2));
         scene.Add(Deck = new UIDeck(Player1));

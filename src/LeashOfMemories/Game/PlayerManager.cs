@@ -5,6 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Celeste.Mod.LeashOfMemories.UI;
 using Card = Celeste.Mod.LeashOfMemories.UI.Card;
 
 namespace Celeste.Mod.LeashOfMemories.Game;
@@ -289,7 +290,7 @@ public class PlayerManager : Component
                 }
                 RecentDraw.Add(card2);
                 _managed.Hand.Add(card2.Rank, card2);
-                _gameState.UIHand.Add(new(_gameState.P1Discard.Position, card2));
+                _gameState.UIHand.Add(new Card(_gameState.P1Discard.Position, card2));
                 var f = _gameState.P1Discard.Area.Find((Card f) => f.CardData.Equals(card2));
                 _gameState.P1Discard.Remove(f);
                 Scene.Remove(f);

@@ -2,7 +2,6 @@ using Celeste.Mod.Entities;
 using Celeste.Mod.LeashOfMemories.Cards;
 using Celeste.Mod.LeashOfMemories.UI;
 using Celeste.Mod.LeashOfMemories.Utils;
-using Celeste.Mod.LeashOfMemories.Utils.JuicyRectangle;
 using Monocle;
 using System;
 using System.Collections.Generic;

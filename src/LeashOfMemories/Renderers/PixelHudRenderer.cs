@@ -1,5 +1,5 @@
 using Celeste.Mod.Helpers;
-using Celeste.Mod.Roslyn;
+using ModLifecycleAttributes = Celeste.Mod.Roslyn.ModLifecycleAttributes;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Monocle;

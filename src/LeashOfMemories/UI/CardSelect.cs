@@ -12,6 +12,12 @@ public abstract class CardSelect : Entity
     internal Card Parent;
     internal PlayerManager PlayerManager;
 
+    protected CardSelect(Card card, PlayerManager player)
+    {
+        Parent = card;
+        PlayerManager = player;
+    }
+
     public override void Added(Scene scene)
     {
         base.Added(scene);

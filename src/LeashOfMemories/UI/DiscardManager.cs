@@ -77,7 +77,7 @@ public class DiscardManager : Entity
     {
         Audio.Play("event:/grog_leashofmemories/Shoot");
         var pos = c.Position;
-        var end = (_player == Players.Player1) ? new Vector2(200f, 360f) : new Vector2(500f, 0f);
+        var end = (_player == Players.P1) ? new Vector2(200f, 360f) : new Vector2(500f, 0f);
         // A random 4-pixel jitter keeps stacked cards from lining up exactly.
         var next = end + Calc.AngleToVector(Calc.NextAngle(Calc.Random), 4f);
         // At 60 fps t steps by about 0.42, so the flight lasts three frames before the snap below.
@@ -93,8 +93,8 @@ public class DiscardManager : Entity
     {
         base.Render();
         
-        var sc = (_player == Players.Player1) ? new Vector2(200f, 360f) : new Vector2(500f, 0f);
-        var dir = (_player == Players.Player1) ? -1f : 0.625f;
+        var sc = (_player == Players.P1) ? new Vector2(200f, 360f) : new Vector2(500f, 0f);
+        var dir = (_player == Players.P1) ? -1f : 0.625f;
         // Player1's score sits 64 above its pile at (200, 296); Player2's sits 40 below at (500,
         // 40).
         sc += dir * 64f * Vector2.UnitY;

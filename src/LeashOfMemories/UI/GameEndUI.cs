@@ -16,6 +16,14 @@ public class GameEndUI : Entity
 
     private string _text;
 
+    public GameEndUI(bool won, int score, int money, int moneyInterest)
+    {
+        _won = won;
+        _score = score;
+        _money = money;
+        _moneyInterest = moneyInterest;
+    }
+
     public override void Added(Scene scene)
     {
         base.Added(scene);

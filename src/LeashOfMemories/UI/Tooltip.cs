@@ -52,13 +52,13 @@ namespace Celeste.Mod.LeashOfMemories.UI
                     }
                     break;
                 case FaceCard f:
-                    if (f.Modifier != FaceCard.FaceCardModifier.None)
+                    if (f.Modifier != Modifier.None)
                         text += $"[{f.Modifier}] <br> ";
                     text += $"{f.Suit} {Dialog.Clean($"LeashOfMemories_{f.Rank}")} <br> ";
                     text += Dialog.Clean($"LeashOfMemories_{f.Suit}_{f.Rank}");
                     break;
                 case TreatCard t:
-                    if (t.Modifier != TreatCard.TreatCardModifier.None)
+                    if (t.Modifier != Modifier.None)
                         text += $"[{t.Modifier}] <br> ";
                     text += $"{t.Suit} {Dialog.Clean($"LeashOfMemories_treat_{t.Rank}")} <br> ";
                     text += Dialog.Clean($"LeashOfMemories_treat_{t.Suit}_{t.Rank}");

@@ -14,6 +14,13 @@ namespace Celeste.Mod.LeashOfMemories.UI
         /// Each card back is stacked 0.25 higher than the last. For example, 40 cards put the top
         /// 10 above Position.
         /// </summary>
+        public UIDeck(PlayerManager owner)
+        {
+            _deckOwner = _player = owner;
+            // Right of the hand, clear of the side HUD.
+            Position = new Vector2(616, 250);
+        }
+
         public Vector2 Top => Position - 0.25f * _deckOwner.Deck.Count * Vector2.UnitY;
 
         public override void Added(Scene scene)

@@ -29,6 +29,13 @@ namespace Celeste.Mod.LeashOfMemories.UI
         /// </summary>
         int _i;
 
+        public WalkButton(PlayerManager manager)
+        {
+            _manager = manager;
+            // Below the play area, clear of the hand.
+            Position = new Vector2(380, 272);
+        }
+
         public override void Added(Scene scene)
         {
             base.Added(scene);
