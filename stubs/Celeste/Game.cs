@@ -91,7 +91,7 @@ namespace Celeste
             return new(lines.Max(l => l.Length) * 24f, lines.Length * LineHeight);
         }
         public static void Draw(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color) =>
-            DrawLog.Add("text", text, position - Measure(text) * justify * scale);
+            DrawLog.Add("text", text, position - Measure(text) * justify * scale, color);
         public static void DrawOutline(string text, Vector2 position, Vector2 justify, Vector2 scale, Color color, float stroke, Color strokeColor) =>
             Draw(text, position, justify, scale, color);
     }

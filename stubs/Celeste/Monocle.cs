@@ -14,11 +14,11 @@ namespace Monocle
     /// <summary>What was drawn into each render target since it was last cleared; "screen" is this frame's.</summary>
     public static class DrawLog
     {
-        public record Entry(string Kind, string Name, Vector2 Position);
+        public record Entry(string Kind, string Name, Vector2 Position, Color? Color = null);
         public static Dictionary<string, List<Entry>> Targets = new();
         public static List<Entry> Of(string target) => Targets.TryGetValue(target, out var l) ? l : Targets[target] = new();
-        public static void Add(string kind, string name, Vector2 position) =>
-            Of(Engine.Graphics.GraphicsDevice.Target?.Name ?? "screen").Add(new(kind, name, position));
+        public static void Add(string kind, string name, Vector2 position, Color? color = null) =>
+            Of(Engine.Graphics.GraphicsDevice.Target?.Name ?? "screen").Add(new(kind, name, position, color));
         public static void Clear(RenderTarget2D target) => Of(target?.Name ?? "screen").Clear();
 
         /// <summary>The lines `screen` prints: each draw, with what a drawn render target holds indented below it.</summary>
@@ -26,7 +26,7 @@ namespace Monocle
         {
             foreach (var e in Of(target).ToList())
             {
-                yield return $"{new string(' ', depth * 2)}{e.Kind} {e.Name} @ {e.Position}";
+                yield return $"{new string(' ', depth * 2)}{e.Kind} {e.Name} @ {e.Position}{(e.Color is { } c ? " " + c : "")}";
                 if (e.Kind == "texture" && depth < 3 && Targets.ContainsKey(e.Name) && e.Name != target)
                     foreach (var line in Lines(e.Name, depth + 1)) yield return line;
             }
