@@ -33,7 +33,7 @@ public sealed class Play : IDisposable
 
     public static string Room(string name, string entities, int x = 0, int y = 0, string triggers = "") =>
         $"{{\"Name\": \"{name}\", \"X\": {x}, \"Y\": {y}, \"Width\": 320, \"Height\": 184, \"Entities\": [" +
-        "{\"Name\": \"player\", \"X\": 40, \"Y\": 160}, {\"Name\": \"solid\", \"X\": 0, \"Y\": 168, \"Width\": 320, \"Height\": 16}" +
+        "{\"Name\": \"player\", \"X\": 40, \"Y\": 160}, {\"Name\": \"solid\", \"X\": 0, \"Y\": 160, \"Width\": 320, \"Height\": 24}" +
         (entities.Length > 0 ? ", " + entities : "") + $"], \"Triggers\": [{triggers}]}}";
 
     public string Run(string commands) => string.Concat(commands.Split('\n').Select(Host.Command));
