@@ -77,6 +77,8 @@ namespace Celeste.Mod
         public EverestModuleMetadata Metadata;
         public EverestModuleSession _Session;
         public virtual Type SessionType => null;
+        /// <summary>A stand-in mod's own line in the host's `state`.</summary>
+        public virtual string StateLine => null;
         public abstract void Load();
         public abstract void Unload();
         public virtual void Initialize() { }

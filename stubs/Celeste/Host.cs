@@ -132,7 +132,11 @@ namespace Celeste
                 case "release": Button(w[1]).Check = false; break;
                 case "aim": Input.Aim.Value = new Vector2(float.Parse(w[1]), float.Parse(w[2])); break;
                 case "player":
-                    if (Level.Tracker.GetEntity<Player>() is { } p) p.Position = Level.Session.LevelData.Position + new Vector2(float.Parse(w[1]), float.Parse(w[2]));
+                    if (Level.Tracker.GetEntity<Player>() is { } p)
+                    {
+                        p.Position = Level.Session.LevelData.Position + new Vector2(float.Parse(w[1]), float.Parse(w[2]));
+                        p.Speed = Vector2.Zero;
+                    }
                     break;
                 case "skip": Level.SkipCutscene(); break;
                 case "screen": return string.Concat(DrawLog.Lines().Select(l => l + "\n"));
@@ -161,6 +165,7 @@ namespace Celeste
             o.AppendLine($"said: {string.Join(", ", Textbox.Said.Skip(saidSeen))}");
             o.AppendLine($"music: {string.Join(", ", Audio.MusicParams.Select(m => $"{m.Key}={m.Value}"))}");
             o.AppendLine($"hooks: {string.Join(", ", MonoMod.HookRegistry.Installed)}");
+            foreach (var m in Everest.Modules) if (m.StateLine is { } line) o.AppendLine(line);
             soundsSeen = Audio.Played.Count;
             saidSeen = Textbox.Said.Count;
             foreach (Entity e in level.Entities) o.AppendLine($"  {e.GetType().Name} @ {e.Position - level.Session.LevelData.Position}");

@@ -19,6 +19,9 @@ namespace ExtendedVariants.Module
         public ExtendedVariantTriggerManager TriggerManager = new();
         public ExtendedVariantsModule() { Instance = this; }
 
+        public override string StateLine =>
+            $"extended variants: JumpCount {TriggerManager.GetCurrentVariantValue(Variant.JumpCount)}, jump buffer {Variants.JumpCount.Buffer}";
+
         public override void Load() => On.Celeste.Player.RefillDash += OnRefillDash;
         public override void Unload() => On.Celeste.Player.RefillDash -= OnRefillDash;
 
@@ -57,6 +60,7 @@ namespace ExtendedVariants.Variants
     public class JumpCount
     {
         private static int jumpBuffer;
+        internal static int Buffer => jumpBuffer;
 
         /// <summary>Refills the buffer to the variant's value less one; true when it changed.</summary>
         public static bool RefillJumpBuffer() =>
