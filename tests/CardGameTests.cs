@@ -148,13 +148,11 @@ public class CardGameTests
         jack.Modifier = Modifier.Fluffy;
         game.Player1.AddToTableau([jack]);
         game.Player1.RecentDraw = [new NumberCard { Rank = 3, Value = 3 }, new NumberCard { Rank = 8, Value = 8 }];
-        NumberCard[] before = game.Player1.RecentDraw.Cast<NumberCard>().ToArray();
         game.Player1.InvokeEffectStack(EffectPhase.Draw, EffectOrder.BeforeSelf);
         game.Player1.InvokeEffectStack(EffectPhase.Fetch, EffectOrder.AfterSelf);
         Assert.Equal([3, 8], game.Player1.RecentDraw.Select(c => c.Value));
-        // The modifier is read from the power's own copy, which the card's modifier does not reach.
         game.Player1.InvokeEffectStack(EffectPhase.Draw, EffectOrder.AfterSelf);
-        Assert.Equal([5, 8], game.Player1.RecentDraw.Select(c => c.Value));
+        Assert.Equal([7, 8], game.Player1.RecentDraw.Select(c => c.Value));
 
         FaceCard mindJack = new MindJack().Initialize();
         game.Player1.AddToTableau([mindJack]);

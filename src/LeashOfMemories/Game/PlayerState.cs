@@ -20,9 +20,9 @@ public struct PlayerState
 
     /// <summary>
     /// A new list on every call, in stack order, so the most recently pushed card's power comes
-    /// first.
+    /// first. Each power carries its card's modifier.
     /// </summary>
-    public List<CardPower> EffectStack => Tableau.Select(t => t.Power).ToList();
+    public List<CardPower> EffectStack => Tableau.Select(t => t.Power with { Modifier = t.Modifier }).ToList();
 
     public void Initialize(bool isP1)
     {
