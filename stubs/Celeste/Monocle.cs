@@ -37,7 +37,6 @@ namespace Monocle
     {
         public static Engine Instance;
         public static Scene Scene;
-        public static Scene NextScene;
         public static float RawDeltaTime = 1f / 60f;
         public static float DeltaTime = 1f / 60f;
         public static float TimeRate = 1f;
@@ -63,13 +62,6 @@ namespace Monocle
                 Scene.Update();
                 Scene.AfterUpdate();
             }
-            if (NextScene != null && NextScene != Scene)
-            {
-                Scene?.End();
-                Scene = NextScene;
-                Scene.Begin();
-            }
-            NextScene = null;
             if (Scene != null)
             {
                 DrawLog.Clear(null);
@@ -215,7 +207,6 @@ namespace Monocle
         public void Render() { foreach (var e in Ordered.ToList()) if (e.Visible) e.Render(); }
         public void RenderOnly(int mask) { foreach (var e in Ordered.ToList()) if (e.Visible && (e.Tag & mask) != 0) e.Render(); }
         public void RenderExcept(int mask) { foreach (var e in Ordered.ToList()) if (e.Visible && (e.Tag & mask) == 0) e.Render(); }
-        public T FindFirst<T>() where T : Entity => entities.OfType<T>().FirstOrDefault();
         public IEnumerator<Entity> GetEnumerator() => entities.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -241,11 +232,6 @@ namespace Monocle
         public virtual void BeforeRender(Scene scene) { }
         public virtual void Render(Scene scene) { }
         public virtual void AfterRender(Scene scene) { }
-    }
-
-    public class EverythingRenderer : Renderer
-    {
-        public override void Render(Scene scene) => scene.Entities.Render();
     }
 
     public class Scene : IEnumerable<Entity>
@@ -373,7 +359,6 @@ namespace Monocle
             Scene = null;
         }
         public virtual void Awake(Scene scene) { foreach (var c in Components.ToList()) c.EntityAwake(); }
-        public virtual void SceneBegin(Scene scene) { }
         public virtual void SceneEnd(Scene scene) { foreach (var c in Components.ToList()) c.SceneEnd(scene); }
         public virtual void Update()
         {
@@ -409,7 +394,6 @@ namespace Monocle
         public Vector2 TopCenter => new(CenterX, Top);
         public Vector2 BottomCenter => new(CenterX, Bottom);
         public Vector2 BottomLeft => new(Left, Bottom);
-        public Vector2 TopLeft => new(Left, Top);
 
         public bool CollideCheck(Entity other) =>
             other != null && other != this && collider != null && other.Collider != null && other.Collidable && Collidable && collider.Collide(other.Collider);
@@ -450,7 +434,6 @@ namespace Monocle
         public virtual void DebugRender(Camera camera) { }
         public void RemoveSelf() => Entity?.Remove(this);
         public T SceneAs<T>() where T : Scene => Scene as T;
-        public T EntityAs<T>() where T : Entity => Entity as T;
     }
 
     /// <summary>Runs an IEnumerator: null waits a frame, a number that many seconds, an IEnumerator runs to its end first.</summary>
@@ -458,7 +441,6 @@ namespace Monocle
     {
         public bool Finished { get; private set; }
         public bool RemoveOnComplete;
-        public bool UseRawDeltaTime;
         private readonly Stack<IEnumerator> enumerators = new();
         private float waitTimer;
         private bool ended;
@@ -473,7 +455,7 @@ namespace Monocle
         public override void Update()
         {
             ended = false;
-            if (waitTimer > 0) { waitTimer -= UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime; return; }
+            if (waitTimer > 0) { waitTimer -= Engine.DeltaTime; return; }
             if (enumerators.Count == 0) return;
             IEnumerator now = enumerators.Peek();
             if (now.MoveNext() && !ended)
@@ -492,12 +474,6 @@ namespace Monocle
                     if (RemoveOnComplete) RemoveSelf();
                 }
             }
-        }
-
-        public void Cancel() { Active = false; Finished = true; waitTimer = 0; enumerators.Clear(); ended = true; }
-        public void Replace(IEnumerator functionCall)
-        {
-            Active = true; Finished = false; waitTimer = 0; enumerators.Clear(); enumerators.Push(functionCall); ended = true;
         }
     }
 
@@ -681,15 +657,12 @@ namespace Monocle
         public void DrawCentered(Vector2 position, Color color, float scale) => DrawLog.Add("texture", AtlasPath, position - Center * scale);
         public void DrawJustified(Vector2 position, Vector2 justify, Color color, float scale) =>
             DrawLog.Add("texture", AtlasPath, position - new Vector2(Width, Height) * justify * scale);
-        public void DrawOutline(Vector2 position) => Draw(position);
     }
 
     public class Atlas
     {
         private readonly Dictionary<string, MTexture> textures = new();
         public MTexture this[string path] => textures.TryGetValue(path, out var t) ? t : textures[path] = new MTexture(path);
-        public bool Has(string path) => true;
-        public List<MTexture> GetAtlasSubtextures(string key) => [this[key + "00"]];
     }
 
     public abstract class GraphicsComponent : Component
@@ -709,10 +682,8 @@ namespace Monocle
         public virtual float Width => Texture?.Width ?? 0;
         public virtual float Height => Texture?.Height ?? 0;
         public Image CenterOrigin() { Origin = new(Width / 2f, Height / 2f); return this; }
-        public Image JustifyOrigin(Vector2 at) { Origin = new(Width * at.X, Height * at.Y); return this; }
         public override void Render() { Texture?.Draw(RenderPosition, Origin, Color, Scale, Rotation); }
         public void DrawSimpleOutline() => DrawLog.Add("outline", Texture?.AtlasPath ?? "", RenderPosition);
-        public void DrawOutline(int offset = 1) => DrawSimpleOutline();
     }
 
     /// <summary>An animated image: animations are frame lists from the atlas path, played in real time.</summary>
@@ -740,7 +711,6 @@ namespace Monocle
             animations[id] = new Animation { Delay = delay, Frames = Frames(frames, frameIndices) };
         public void AddLoop(string id, string frames, float delay, params int[] frameIndices) =>
             animations[id] = new Animation { Delay = delay, Frames = Frames(frames, frameIndices), Goto = id };
-        public bool Has(string id) => animations.ContainsKey(id);
 
         public void Play(string id, bool restart = false, bool randomizeFrame = false)
         {
@@ -792,7 +762,6 @@ namespace Monocle
         public ParticleSystem(int depth, int maxParticles) { Depth = depth; }
         public void Emit(ParticleType type, int amount, Vector2 position, Vector2 positionRange) => Emitted += amount;
         public void Emit(ParticleType type, int amount, Vector2 position, Vector2 positionRange, float direction) => Emitted += amount;
-        public void Emit(ParticleType type, Vector2 position) => Emitted++;
     }
 
     public static class Ease
