@@ -31,8 +31,7 @@ namespace Celeste
 
     public static class Tags
     {
-        public static readonly BitTag HUD = new("hud"), Global = new("global"), PauseUpdate = new("pauseUpdate"),
-            Persistent = new("persistent"), TransitionUpdate = new("transitionUpdate"), FrozenUpdate = new("frozenUpdate");
+        public static readonly BitTag HUD = new("hud"), Global = new("global"), PauseUpdate = new("pauseUpdate");
     }
 
     public static class TagsExt
@@ -175,7 +174,7 @@ namespace Celeste
 
     public class CollisionData
     {
-        public Vector2 Direction, Moved;
+        public Vector2 Direction;
         public Platform Hit;
     }
 
@@ -241,7 +240,7 @@ namespace Celeste
             {
                 if (Collider != null && CollideFirst<Solid>(Position + step) is Solid hit)
                 {
-                    onCollide?.Invoke(new CollisionData { Direction = step, Moved = step * i, Hit = hit });
+                    onCollide?.Invoke(new CollisionData { Direction = step, Hit = hit });
                     return true;
                 }
                 Position += step;

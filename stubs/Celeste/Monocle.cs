@@ -35,7 +35,6 @@ namespace Monocle
 
     public class Engine
     {
-        public static Engine Instance;
         public static Scene Scene;
         public static float RawDeltaTime = 1f / 60f;
         public static float DeltaTime = 1f / 60f;
@@ -237,7 +236,7 @@ namespace Monocle
     public class Scene : IEnumerable<Entity>
     {
         public bool Paused;
-        public float TimeActive, RawTimeActive;
+        public float TimeActive;
         public EntityList Entities;
         public Tracker Tracker;
         public RendererList RendererList = new();
@@ -252,7 +251,6 @@ namespace Monocle
         public virtual void BeforeUpdate()
         {
             if (!Paused) TimeActive += Engine.DeltaTime;
-            RawTimeActive += Engine.RawDeltaTime;
             Entities.UpdateLists();
             RendererList.UpdateLists();
         }
@@ -450,7 +448,6 @@ namespace Monocle
             enumerators.Push(functionCall);
             RemoveOnComplete = removeOnComplete;
         }
-        public Coroutine(bool removeOnComplete = true) : base(false, false) { RemoveOnComplete = removeOnComplete; Finished = true; }
 
         public override void Update()
         {
@@ -697,7 +694,6 @@ namespace Monocle
         private float timer;
         public int CurrentAnimationFrame;
         public string CurrentAnimationID = "";
-        public string LastAnimationID = "";
         public bool Animating;
 
         public Sprite(Atlas atlas, string path) : base(null, true) { this.atlas = atlas; this.path = path; }
@@ -715,7 +711,6 @@ namespace Monocle
         public void Play(string id, bool restart = false, bool randomizeFrame = false)
         {
             if (CurrentAnimationID == id && !restart) return;
-            LastAnimationID = CurrentAnimationID;
             CurrentAnimationID = id;
             animations.TryGetValue(id, out current);
             CurrentAnimationFrame = 0;
