@@ -14,11 +14,15 @@ namespace Monocle
     /// <summary>What was drawn into each render target since it was last cleared; "screen" is this frame's.</summary>
     public static class DrawLog
     {
-        public record Entry(string Kind, string Name, Vector2 Position, Color? Color = null);
+        public record Entry(string Kind, string Name, Vector2 Position, Color? Color = null, Vector2? Scale = null, float Rotation = 0);
         public static Dictionary<string, List<Entry>> Targets = new();
         public static List<Entry> Of(string target) => Targets.TryGetValue(target, out var l) ? l : Targets[target] = new();
         public static void Add(string kind, string name, Vector2 position, Color? color = null) =>
             Of(Engine.Graphics.GraphicsDevice.Target?.Name ?? "screen").Add(new(kind, name, position, color));
+        /// <summary>A texture draw: scale, rotation and colour are kept only where they aren't the default.</summary>
+        public static void Texture(string name, Vector2 position, Color color, Vector2 scale, float rotation = 0) =>
+            Of(Engine.Graphics.GraphicsDevice.Target?.Name ?? "screen").Add(new("texture", name, position,
+                color == Color.White ? null : color, scale == Vector2.One ? null : scale, rotation));
         public static void Clear(RenderTarget2D target) => Of(target?.Name ?? "screen").Clear();
 
         /// <summary>The lines `screen` prints: each draw, with what a drawn render target holds indented below it.</summary>
@@ -26,7 +30,8 @@ namespace Monocle
         {
             foreach (var e in Of(target).ToList())
             {
-                yield return $"{new string(' ', depth * 2)}{e.Kind} {e.Name} @ {e.Position}{(e.Color is { } c ? " " + c : "")}";
+                yield return $"{new string(' ', depth * 2)}{e.Kind} {e.Name} @ {e.Position}{(e.Scale is { } s ? " scale " + s : "")}" +
+                    $"{(e.Rotation != 0 ? $" rotation {e.Rotation:0.##}" : "")}{(e.Color is { } c ? " " + c : "")}";
                 if (e.Kind == "texture" && depth < 3 && Targets.ContainsKey(e.Name) && e.Name != target)
                     foreach (var line in Lines(e.Name, depth + 1)) yield return line;
             }
@@ -645,15 +650,15 @@ namespace Monocle
         public MTexture GetSubtexture(Rectangle r) => GetSubtexture(r.X, r.Y, r.Width, r.Height);
         public void Draw(Vector2 position) => DrawLog.Add("texture", AtlasPath, position);
         public void Draw(Vector2 position, Vector2 origin) => DrawLog.Add("texture", AtlasPath, position - origin);
-        public void Draw(Vector2 position, Vector2 origin, Color color) => DrawLog.Add("texture", AtlasPath, position - origin);
-        public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation = 0) => DrawLog.Add("texture", AtlasPath, position - origin * scale);
-        public void Draw(Vector2 position, Vector2 origin, Color color, float scale, float rotation = 0) => DrawLog.Add("texture", AtlasPath, position - origin * scale);
+        public void Draw(Vector2 position, Vector2 origin, Color color) => DrawLog.Texture(AtlasPath, position - origin, color, Vector2.One);
+        public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation = 0) => DrawLog.Texture(AtlasPath, position - origin * scale, color, scale, rotation);
+        public void Draw(Vector2 position, Vector2 origin, Color color, float scale, float rotation = 0) => Draw(position, origin, color, Vector2.One * scale, rotation);
         public void DrawCentered(Vector2 position) => DrawCentered(position, Color.White);
-        public void DrawCentered(Vector2 position, Color color) => DrawLog.Add("texture", AtlasPath, position - Center);
-        public void DrawCentered(Vector2 position, Color color, Vector2 scale) => DrawLog.Add("texture", AtlasPath, position - Center * scale);
-        public void DrawCentered(Vector2 position, Color color, float scale) => DrawLog.Add("texture", AtlasPath, position - Center * scale);
+        public void DrawCentered(Vector2 position, Color color) => DrawLog.Texture(AtlasPath, position - Center, color, Vector2.One);
+        public void DrawCentered(Vector2 position, Color color, Vector2 scale) => DrawLog.Texture(AtlasPath, position - Center * scale, color, scale);
+        public void DrawCentered(Vector2 position, Color color, float scale) => DrawCentered(position, color, Vector2.One * scale);
         public void DrawJustified(Vector2 position, Vector2 justify, Color color, float scale) =>
-            DrawLog.Add("texture", AtlasPath, position - new Vector2(Width, Height) * justify * scale);
+            DrawLog.Texture(AtlasPath, position - new Vector2(Width, Height) * justify * scale, color, Vector2.One * scale);
     }
 
     public class Atlas

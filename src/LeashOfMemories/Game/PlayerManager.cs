@@ -418,7 +418,8 @@ public class PlayerManager : Component
         }
         else if (card.Rarity <= _gameState.State.Lead.Rarity)
         {
-            success &= card.Value > _gameState.State.Lead.Value;
+            success &= card.Value > _gameState.State.Lead.Value
+                || (_gameState.WinTies && Player == Players.P1 && card.Value == _gameState.State.Lead.Value);
         }
         return success;
     }

@@ -111,7 +111,7 @@ public class Card : Entity
 
     public Card(Vector2 position, int value, Suit suit) : base(position)
     {
-        _sourceData = null;
+        _sourceData = new NumberCard { Rank = value, Value = value, Suit = suit };
         _value = value;
         _suit = suit;
         
@@ -385,7 +385,7 @@ public class Card : Entity
         var c = _manager?.SelectedCard == this ? Color.AliceBlue : Color.White;
         // A value changed away from the printed rank turns the card gold, overriding the selection
         // tint.
-        if (CardData?.Rank != CardData?.Value)
+        if (CardData.Rank != CardData.Value)
         {
             c = Color.LightGoldenrodYellow;
         }

@@ -29,6 +29,7 @@ public class DiscardManager : Entity
 
     public override void Added(Scene scene)
     {
+        base.Added(scene);
         base.Depth = -1000000;
         base.Tag = LeashTags.PixelHud;
         Position = new Vector2(200f, 360f);

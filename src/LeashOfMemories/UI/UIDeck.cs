@@ -10,10 +10,6 @@ namespace Celeste.Mod.LeashOfMemories.UI
     {
         PlayerManager _deckOwner, _player;
 
-        /// <summary>
-        /// Each card back is stacked 0.25 higher than the last. For example, 40 cards put the top
-        /// 10 above Position.
-        /// </summary>
         public UIDeck(PlayerManager owner)
         {
             _deckOwner = _player = owner;
@@ -21,6 +17,10 @@ namespace Celeste.Mod.LeashOfMemories.UI
             Position = new Vector2(616, 250);
         }
 
+        /// <summary>
+        /// Each card back is stacked 0.25 higher than the last. For example, 40 cards put the top
+        /// 10 above Position.
+        /// </summary>
         public Vector2 Top => Position - 0.25f * _deckOwner.Deck.Count * Vector2.UnitY;
 
         public override void Added(Scene scene)
