@@ -227,7 +227,7 @@ public class VibeCodedTheoCrystal : TheoCrystal
 		if (cursor.TryGotoNextBestFit(
 			MoveType.Before,
 			instr => instr.MatchLdarg0(),
-			instr => instr.MatchLdfld<Level>("Level")
+			instr => instr.MatchLdfld<TheoCrystal>("Level")
 		))
 		{
 			cursor.EmitLdarg0();
@@ -431,6 +431,7 @@ public class VibeCodedTheoCrystal : TheoCrystal
 		{
 			Die();
 		}
+		prevPos = base.Position;
 	}
 
 	public override void Render()

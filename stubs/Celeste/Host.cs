@@ -24,6 +24,8 @@ namespace Celeste
             if (args.Length < 2) { Console.Error.WriteLine("usage: Celeste <mod folder> <map.json>"); Environment.Exit(2); }
             LoadMod(args[0]);
             Start(File.ReadAllText(args[1]));
+            // The game's buttons register as Input is first read; `press` may come before that.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Input).TypeHandle);
             string line;
             while ((line = Console.In.ReadLine()) != null) Console.Out.Write(Command(line));
             Stop();

@@ -170,6 +170,8 @@ namespace Celeste
         {
             if (Cutscene == null || !Cutscene.Running) return;
             SkippingCutscene = true;
+            // An open textbox goes with the skip, and the dialogue's triggers with it.
+            foreach (Entity textbox in Tracker.GetEntitiesTrackIfNeeded<Textbox>()) textbox.RemoveSelf();
             Cutscene.WasSkipped = true;
             Cutscene.EndCutscene(this);
             SkippingCutscene = false;

@@ -78,8 +78,8 @@ public class CS_Garrodex_Ending : CutsceneEntity
     public override void OnEnd(Level level)
     {
         // State 0 is the player's normal state.
-        Player.StateMachine.State = 0;
         Player.StateMachine.Locked = false;
+        Player.StateMachine.State = 0;
 
         if (WasSkipped)
         {
