@@ -41,6 +41,7 @@ public class CardGameTests
         Assert.True(game.Pass); // the opponent walked
         play.Run(Click(WalkButton) + "\nframes 120");
         Assert.Equal(1, game.Player1.Score);
+        Assert.Equal(4, Vector2.Distance(new Vector2(200, 360), chosen.Position), 3); // the won card flew to player one's pile
         // The deck ran dry while this round was dealt, so one more round is played, and walked away.
         play.Run(Click(WalkButton) + "\nframes 120");
         Assert.Equal(10 + 1 + 4, GardaRioModule.Session.MetaState.Money);
@@ -121,6 +122,12 @@ public class CardGameTests
         Assert.False(game.Player1.ValidateCard(new() { Value = 9, Suit = Card.Suit.Body, Rarity = Rarity.Uncommon }));
         Assert.True(game.Player1.ValidateCard(new() { Value = 10, Suit = Card.Suit.Body, Rarity = Rarity.Uncommon }));
         Assert.False(game.Player1.ValidateCard(new() { Value = 10, Suit = Card.Suit.Mind, Rarity = Rarity.Legendary }));
+
+        // With the Mind Jack's power, player one's card equal to the lead is valid too, but only player one's.
+        game.WinTies = true;
+        Assert.True(game.Player1.ValidateCard(new() { Value = 9, Suit = Card.Suit.Body, Rarity = Rarity.Uncommon }));
+        Assert.False(game.Player1.ValidateCard(new() { Value = 9, Suit = Card.Suit.Mind, Rarity = Rarity.Uncommon }));
+        Assert.False(game.Player2.ValidateCard(new() { Value = 9, Suit = Card.Suit.Body, Rarity = Rarity.Uncommon }));
     }
 
     [Fact]
@@ -207,12 +214,16 @@ public class CardGameTests
     }
 
     [Fact]
-    public void A_card_placed_in_a_map_shows()
+    public void A_card_placed_in_a_map_shows_its_value_and_suit_and_its_tooltip_on_hover()
     {
-        using var play = new Play(Play.Room("a_00", "{\"Name\": \"LeashOfMemories/Card\", \"X\": 100, \"Y\": 100, \"Attributes\": {\"value\": 7, \"suit\": \"Spirit\"}}"));
+        using var play = new Play(Play.Room("a_00", "{\"Name\": \"LeashOfMemories/Paw\"}, " +
+            "{\"Name\": \"LeashOfMemories/Card\", \"X\": 100, \"Y\": 100, \"Attributes\": {\"value\": 7, \"suit\": \"Spirit\"}}"));
         play.Run("frames 3");
         Assert.Contains(DrawLog.Of("pixelHud"), e => e.Name.StartsWith("card"));
         Assert.Contains(DrawLog.Targets.Values.SelectMany(t => t), e => e.Name == "icons/grog/LeashOfMemories/Spirit");
+        Assert.Contains(DrawLog.Targets.Values.SelectMany(t => t), e => e.Name == "objects/grog/LeashOfMemories/7");
+        play.Run(Mouse(new Vector2(100, 100)) + "\nframes 3");
+        Assert.Contains(DrawLog.Of("pixelHud"), e => e.Name == "Spirit 7");
     }
 
     [Fact]

@@ -31,6 +31,14 @@ public class DogTests
         Assert.False(play.Level.Session.GetFlag("specialflag_woof"));
         Assert.True(dog.sprite.Scale.X < -1f); // squished, and turned to the player on its left
         Assert.True(dog.sprite.Scale.Y < 1f);
+
+        // Carried away from where it was placed and set down, it still turns to whoever pets it.
+        play.Run("frames 60\nplayer 55 160\npress grab\nframes 2\nplayer 200 160\nframes 2\npress grab\nframes 30");
+        Assert.Equal(200, dog.X);
+        play.Run("player 192 160\nframes 30\npress talk\nframes 3");
+        Assert.True(dog.sprite.Scale.X < -1f);
+        play.Run("frames 60\nplayer 208 160\nframes 30\npress talk\nframes 3");
+        Assert.True(dog.sprite.Scale.X > 1f);
     }
 
     [Fact]

@@ -72,11 +72,25 @@ public class ShatterAndEndingTests
     }
 
     [Fact]
-    public void Skipping_the_ending_still_removes_the_dash_blocks()
+    public void Skipping_the_ending_still_removes_the_dash_blocks_and_gives_the_player_back()
     {
-        using var play = new Play(EndingRoom());
-        play.Run("frames 30\nskip\nframes 2");
-        Assert.Null(play.Get<DashBlock>());
-        Assert.False(play.Get<Player>().StateMachine.Locked);
+        using (var play = new Play(EndingRoom()))
+        {
+            play.Run("frames 30\nskip\nframes 2");
+            Assert.Null(play.Get<DashBlock>());
+            var player = play.Get<Player>();
+            Assert.False(player.StateMachine.Locked);
+            Assert.Equal(Player.StNormal, player.StateMachine.State);
+            play.Run("aim 1 0\npress dash\nframes 2");
+            Assert.Contains("event:/char/madeline/dash_red_right", Audio.Played);
+        }
+        // Skipped during the dialogue, its trigger no longer walks the player to the seat.
+        using (var play = new Play(EndingRoom()))
+        {
+            play.Run("frames 160\nskip\nframes 300");
+            var player = play.Get<Player>();
+            Assert.Equal(Player.StNormal, player.StateMachine.State);
+            Assert.True(player.X < 150);
+        }
     }
 }
