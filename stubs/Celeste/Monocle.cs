@@ -17,12 +17,11 @@ namespace Monocle
         public record Entry(string Kind, string Name, Vector2 Position, Color? Color = null, Vector2? Scale = null, float Rotation = 0);
         public static Dictionary<string, List<Entry>> Targets = new();
         public static List<Entry> Of(string target) => Targets.TryGetValue(target, out var l) ? l : Targets[target] = new();
-        public static void Add(string kind, string name, Vector2 position, Color? color = null) =>
-            Of(Engine.Graphics.GraphicsDevice.Target?.Name ?? "screen").Add(new(kind, name, position, color));
+        public static void Add(string kind, string name, Vector2 position, Color? color = null, Vector2? scale = null, float rotation = 0) =>
+            Of(Engine.Graphics.GraphicsDevice.Target?.Name ?? "screen").Add(new(kind, name, position, color, scale, rotation));
         /// <summary>A texture draw: scale, rotation and colour are kept only where they aren't the default.</summary>
         public static void Texture(string name, Vector2 position, Color color, Vector2 scale, float rotation = 0) =>
-            Of(Engine.Graphics.GraphicsDevice.Target?.Name ?? "screen").Add(new("texture", name, position,
-                color == Color.White ? null : color, scale == Vector2.One ? null : scale, rotation));
+            Add("texture", name, position, color == Color.White ? null : color, scale == Vector2.One ? null : scale, rotation);
         public static void Clear(RenderTarget2D target) => Of(target?.Name ?? "screen").Clear();
 
         /// <summary>The lines `screen` prints: each draw, with what a drawn render target holds indented below it.</summary>
