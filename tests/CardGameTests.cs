@@ -90,16 +90,31 @@ public class CardGameTests
         using var play = new Play(Rooms);
         play.Run("frames 150");
         var game = play.Get<GameStateManager>();
-        var discarded = new NumberCard { Rank = 9, Value = 9, Suit = Card.Suit.Mind, Owner = Players.P1 };
-        game.Player1.DiscardCards([discarded]);
+        game.Player2.ClearHand(); // the opponent walks
+        // A card won from player two stays player two's; its pile card and its logic card are copies, as at a round's end.
+        var won = new NumberCard { Rank = 9, Value = 9, Suit = Card.Suit.Mind, Owner = Players.P2 };
+        var onPile = new Card(game.P1Discard.Position, won);
+        play.Level.Add(onPile);
+        game.P1Discard.Add(onPile);
+        game.Player1.DiscardCards([won]);
         Card a = game.UIHand.Hand[0], b = game.UIHand.Hand[^1];
         play.Run(Click(BarkButton));
         Assert.True(game.Player1.BarkMode);
         play.Run(Click(a.Position) + "\n" + Click(b.Position));
         Assert.False(game.Player1.BarkMode);
         Assert.Equal([a.CardData, b.CardData], game.Player1.Deck.TakeLast(2));
-        Assert.Contains(discarded, game.Player1.Hand);
+        ICardData drawn = Assert.Single(game.Player1.RecentDraw);
+        Assert.Equal(won with { Owner = Players.P1 }, drawn);
+        Assert.Contains(game.Player1.Hand, c => ReferenceEquals(c, drawn));
         Assert.Empty(game.Player1.Discard);
+        Assert.DoesNotContain(onPile, game.P1Discard.Area);
+        // Redrawn, it is the barker's: clicked, it leads for player one.
+        play.Run("frames 150");
+        Card redrawn = game.UIHand.Hand.Single(c => c.CardData == drawn);
+        play.Run(Click(redrawn.Position) + "\nframes 30");
+        Assert.Equal(Players.P1, game.State.Lead.Owner);
+        Assert.Contains(redrawn, game.UIPlayArea.Area);
+        Assert.DoesNotContain(game.Player1.Hand, c => ReferenceEquals(c, drawn));
     }
 
     [Fact]

@@ -294,6 +294,7 @@ public class PlayerManager : Component
                 var f = _gameState.P1Discard.Area.Find((Card f) => f.CardData.Equals(card2));
                 _gameState.P1Discard.Remove(f);
                 Scene.Remove(f);
+                card2.Owner = Player;
             }
         }
         _gameState.TakenTurn = true;
