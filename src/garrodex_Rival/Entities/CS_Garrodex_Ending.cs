@@ -53,7 +53,6 @@ public class CS_Garrodex_Ending : CutsceneEntity
 
         yield return 10f;
         EndCutscene(level);
-        EndCutscene(level);
     }
 
     private IEnumerator ApproachAndSit()
