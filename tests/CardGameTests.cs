@@ -175,6 +175,17 @@ public class CardGameTests
         Assert.Equal([3, 8], game.Player1.RecentDraw.Select(c => c.Value));
         game.Player1.InvokeEffectStack(EffectPhase.Draw, EffectOrder.AfterSelf);
         Assert.Equal([7, 8], game.Player1.RecentDraw.Select(c => c.Value));
+        // Loved: twice one time in three, and once the other times.
+        game.Player1.Tableau.Clear();
+        jack.Modifier = Modifier.Loved;
+        game.Player1.AddToTableau([jack]);
+        Calc.Random = new System.Random(1);
+        for (int i = 0; i < 6; i++)
+        {
+            game.Player1.RecentDraw = [new NumberCard { Rank = 3, Value = 3 }];
+            game.Player1.InvokeEffectStack(EffectPhase.Draw, EffectOrder.AfterSelf);
+            Assert.Contains(game.Player1.RecentDraw[0].Value, new[] { 5, 7 });
+        }
 
         FaceCard mindJack = new MindJack().Initialize();
         game.Player1.AddToTableau([mindJack]);
@@ -204,6 +215,95 @@ public class CardGameTests
         play.Run(Click(card.Position) + "\nframes 5");
         Assert.DoesNotContain(card, game.UIHand.Hand);
         Assert.True(game.RoundOver || game.State.PreviousLead.Suit == Card.Suit.None);
+    }
+
+    /// <summary>A card in player one's hand, in the logic hand and the UI hand.</summary>
+    private static Card Hold(GameStateManager game, ICardData data)
+    {
+        data.Owner = Players.P1;
+        game.Player1.SortedHand.Add(data.Rank, data);
+        var card = new Card(game.Deck.Top, data);
+        game.UIHand.Add(card);
+        return card;
+    }
+
+    [Fact]
+    public void Powers_that_move_or_change_one_card_leave_every_other_card_as_it_was()
+    {
+        using var play = new Play(Rooms);
+        play.Run("frames 150");
+        var game = play.Get<GameStateManager>();
+        // Ego Three: the discard pile goes into the deck, and off the pile.
+        game.Player1.DiscardCards([new NumberCard { Rank = 9, Value = 9, Suit = Card.Suit.Mind, Owner = Players.P1 }]);
+        int deck = game.Player1.Deck.Count;
+        Card egoThree = Hold(game, new EgoThree().Initialize());
+        play.Run("frames 60\n" + Click(egoThree.Position));
+        Assert.Empty(game.Player1.Discard);
+        Assert.Equal(deck + 1, game.Player1.Deck.Count);
+
+        // Spirit Three: the toy it picks takes a modifier in its own place, above or below the others.
+        FaceCard spiritJack = new SpiritJack().Initialize(), king = new BodyKing().Initialize(), queen = new MindQueen().Initialize();
+        game.Player1.AddToTableau([spiritJack, king, queen]);
+        foreach (FaceCard toy in new[] { spiritJack, king, queen }) game.UITableau.Add(new Card(Vector2.Zero, toy));
+        Calc.Random = new System.Random(1);
+        for (int i = 0; i < 4; i++)
+        {
+            game.Player1.Treat(new SpiritThree().Initialize());
+            Assert.Equal([12, 13, 11], game.Player1.Tableau.Select(f => f.Rank));
+        }
+
+        // Spirit Jack under other toys: a fetch turns only the Jack into a random toy.
+        ICardData mindJack = new MindJack().Initialize();
+        Hold(game, mindJack);
+        game.Player1.Fetch(mindJack);
+        Assert.Equal([(11, Card.Suit.Mind), (12, Card.Suit.Mind), (13, Card.Suit.Body)], game.Player1.Tableau.Take(3).Select(f => (f.Rank, f.Suit)));
+        Assert.Equal(4, game.Player1.Tableau.Count);
+
+        // Two Ego Queens after a bark: the first raises the redrawn card, the second finds it raised.
+        game.Player1.AddToTableau([new EgoQueen().Initialize(), new EgoQueen().Initialize()]);
+        var won = new NumberCard { Rank = 7, Value = 7, Suit = Card.Suit.Spirit, Owner = Players.P1 };
+        game.Player1.DiscardCards([won]);
+        game.Player1.Bark(game.Player1.Hand[0]);
+        game.Player1.Bark(game.Player1.Hand[1]);
+        Assert.Single(game.Player1.Hand, c => c is NumberCard { Rank: 7, Suit: Card.Suit.Spirit, Rarity: Rarity.Uncommon });
+    }
+
+    [Fact]
+    public void With_the_ego_ace_power_a_lost_round_gives_the_chased_card_back_and_the_winner_the_rest()
+    {
+        using var play = new Play(Rooms);
+        play.Run("frames 150");
+        var game = play.Get<GameStateManager>();
+        game.RedrawLoss = true;
+        Card chosen = game.UIHand.Hand[0];
+        ICardData data = chosen.CardData;
+        // The opponent beats it with its only card, then walks.
+        game.Player2.ClearHand();
+        game.Player2.SortedHand.Add(14, new NumberCard { Rank = 14, Value = 14, Suit = data.Suit, Rarity = Rarity.Legendary, Owner = Players.P2 });
+        play.Run(Click(chosen.Position) + "\nframes 120\n" + Click(WalkButton) + "\nframes 90");
+        Assert.Equal(1, game.Player2.Score);
+        Assert.DoesNotContain(data, game.Player2.Discard);
+        Assert.Contains(chosen, game.UIHand.Hand);
+        Assert.Contains(game.Player1.Hand, c => ReferenceEquals(c, data));
+    }
+
+    [Fact]
+    public void A_card_played_while_a_new_hand_is_still_dealt_stops_the_deal_and_lays_out_the_hand()
+    {
+        using var play = new Play(Rooms);
+        play.Run("frames 150");
+        var game = play.Get<GameStateManager>();
+        game.Player2.ClearHand();
+        Card egoTwo = Hold(game, new EgoTwo().Initialize());
+        play.Run("frames 60\n" + Click(egoTwo.Position));
+        // Ego Two's new hand is dealt a card at a time, past the opponent's turn: play while the last card flies.
+        for (int i = 0; i < 120 && (game.Mouse.DisableLeftClick || !game.UIHand.Hand[^1].Visible); i++) play.Run("frames 1");
+        Assert.True(game.UIHand.Running);
+        play.Run(Click(game.UIHand.Hand[0].Position) + "\nmouse 0 0\nframes 30");
+        Assert.False(game.UIHand.Running);
+        Assert.Equal(7, game.UIHand.Hand.Count);
+        Assert.All(game.UIHand.Hand, c => Assert.True(c.Visible));
+        Assert.Equal(game.UIHand.Hand.Select((c, i) => new Vector2(Calc.LerpClamp(572f, 270f, i / 7f), 342f)), game.UIHand.Hand.Select(c => c.Position));
     }
 
     [Fact]

@@ -15,6 +15,7 @@ public class EgoThree : Treat {
         foreach (var card in state[Players.P1].Discard) {
             state[Players.P1].Deck.AddFirst(card);
         }
+        state[Players.P1].Discard.Clear();
         var deckCopy = state[Players.P1].Deck.ToList();
 
         Calc.Shuffle(deckCopy);

@@ -13,7 +13,9 @@ public class SpiritThree : Treat {
     public override void EffectFunc(Modifier mod, ref GameStateManager state) {
         // A random tableau card gets a random modifier and takes the place of its UI card, at the
         // same index and position.
-        var draw = Calc.Random.Choose(state[Players.P1]?.Tableau.ToArray())!;
+        var tableau = state[Players.P1]?.Tableau.ToArray()!;
+        int picked = Calc.Random.Next(tableau.Length);
+        var draw = tableau[picked];
         var cardToReplace = state.UITableau.Hand.Find((f) => {return f.CardData.Equals(draw);});
 
         draw.Modifier = Calc.Random.Choose(Enum.GetValues<Modifier>());
@@ -26,8 +28,10 @@ public class SpiritThree : Treat {
         // scene as well.
         state.Scene.Remove(cardToReplace);
 
-        state[Players.P1]?.Tableau.Pop();
-        state[Players.P1]?.Tableau.Push(draw);
+        // The picked card goes back in its own place, which need not be the top.
+        tableau[picked] = draw;
+        state[Players.P1]?.Tableau.Clear();
+        state[Players.P1]?.AddToTableau(tableau.Reverse().ToArray());
         state.UIHand.Validate();
     }
 }

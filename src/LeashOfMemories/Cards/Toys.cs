@@ -43,9 +43,11 @@ public class SpiritJack : Toy
         state.Scene.Add(replacement);
         // The replacement goes at the old card's position, so it shows up where the Jack was.
         state.UITableau.Add(replacement);
-        // Modify the guiding data
-        state[Players.P1]?.Tableau.Pop();
-        state[Players.P1]?.Tableau.Push(toy);
+        // Modify the guiding data: the toy takes the Jack's place, which need not be the top.
+        FaceCard[] tableau = state[Players.P1]!.Tableau.ToArray();
+        tableau[System.Array.IndexOf(tableau, index.GetValueOrDefault())] = toy;
+        state[Players.P1]!.Tableau.Clear();
+        state[Players.P1]!.AddToTableau(tableau.Reverse().ToArray());
     }
 }
 
@@ -188,6 +190,11 @@ public class EgoQueen : Toy
         {
             // Finds the card's slot in the sorted hand so the matching UI card can be swapped.
             int? sortedIndex = state[Players.P1]?.SortedHand.IndexOfValue(recent[i]);
+            // A card that left the hand, or was replaced by an earlier raise, is not found.
+            if (sortedIndex is null or < 0)
+            {
+                continue;
+            }
             // A ref parameter can't be captured in a lambda, so the lambda reads this copy
             // instead.
             GameStateManager current = state;

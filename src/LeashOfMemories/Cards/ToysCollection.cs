@@ -37,9 +37,6 @@ public abstract class Toy
         {
             EffectFunc(mod, ref state);
             EffectFunc(mod, ref state);
-        }
-        if (mod == Game.Modifier.Loved)
-        {
             return;
         }
 
@@ -209,7 +206,8 @@ public class MindKing : Toy
     public override void EffectFunc(Game.Modifier mod, ref Game.GameStateManager state)
     {
         Stack<Game.NumberCard> newArea = new Stack<Game.NumberCard>();
-        foreach (var card in state.State.PlayArea)
+        // Bottom first, so the new stack keeps the play area's order.
+        foreach (var card in state.State.PlayArea.Reverse())
         {
             newArea.Push(card);
             if (Calc.Chance(Calc.Random, 0.5f))

@@ -205,7 +205,7 @@ public class GameStateManager : Entity
                 PlayerManager wp = winner == Players.P1 ? Player1 : Player2;
                 
                 // With RedrawLoss, if P2 wins the round, P1's RecentChase card goes back to P1's
-                // hand instead of to P2's pile.
+                // hand instead of to P2's pile, and so leaves the logic play area too.
                 if (RedrawLoss && wp == Player2)
                 {
                     Card famCard = UIPlayArea.Area.FirstOrDefault(f => f.CardData is NumberCard chased && chased.Equals(Player1.RecentChase));
@@ -214,6 +214,9 @@ public class GameStateManager : Entity
                         UIPlayArea.Remove(famCard);
                         UIHand.Add(famCard);
                         Player1.SortedHand.Add(famCard.CardData.Rank, famCard.CardData);
+                        List<NumberCard> rest = State.PlayArea.ToList();
+                        rest.Remove(Player1.RecentChase);
+                        State.PlayArea = new Stack<NumberCard>(Enumerable.Reverse(rest));
                     }
                 }
                 pile.Add(UIPlayArea.Area);

@@ -451,7 +451,7 @@ public class PlayerManager : Component
                 }
             }
         }
-        _managed.Hand.Remove(_managed.Hand.IndexOfValue(card));
+        _managed.Hand.RemoveAt(_managed.Hand.IndexOfValue(card));
         var c = new Card(680 * Vector2.UnitX, card)
         {
             Collidable = false,

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Celeste.Mod.LeashOfMemories.Game;
+using Celeste.Mod.LeashOfMemories.Utils;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -20,6 +21,11 @@ public class DynamicHandManager : Entity
     public bool Running = false;
 
     public Coroutine RecalculatePositionsCoroutine;
+
+    /// <summary>
+    /// A batch's deal and the per-card moves, which index Hand: a new layout stops them first.
+    /// </summary>
+    private readonly LayoutMoves _moves = new();
 
     public DynamicHandManager(PlayerManager mgr)
     {
@@ -41,15 +47,14 @@ public class DynamicHandManager : Entity
         {
             base.Remove(RecalculatePositionsCoroutine);
         }
+        _moves.Stop(this);
+        Running = false;
         base.Add(RecalculatePositionsCoroutine = new Coroutine(SequentialRecalculate()));
     }
 
     public void Add(IEnumerable<Card> cards)
     {
         List<Card> cardsL = cards.ToList();
-        // Stays true until the staggered deal in SequentialRecalculate(include) has placed every
-        // new card.
-        Running = true;
         foreach (Card card in cardsL)
         {
             card.Visible = (false);
@@ -63,9 +68,13 @@ public class DynamicHandManager : Entity
         {
             base.Remove(RecalculatePositionsCoroutine);
         }
+        _moves.Stop(this);
+        // Stays true until the staggered deal in SequentialRecalculate(include) has placed every
+        // new card, or a later layout stops it and places them.
+        Running = true;
         // Cards already held slide fast at speed 50 while the new ones are dealt one by one.
-        base.Add(new Coroutine(SimultaneousRecalculate(cardsL)));
-        base.Add(new Coroutine(SequentialRecalculate(cardsL)));
+        _moves.Start(this, SimultaneousRecalculate(cardsL));
+        _moves.Start(this, SequentialRecalculate(cardsL));
     }
 
     public void Remove(Card card)
@@ -75,6 +84,8 @@ public class DynamicHandManager : Entity
         {
             base.Remove(RecalculatePositionsCoroutine);
         }
+        _moves.Stop(this);
+        Running = false;
         base.Add(RecalculatePositionsCoroutine = new Coroutine(SimultaneousRecalculate()));
     }
 
@@ -111,7 +122,7 @@ public class DynamicHandManager : Entity
         {
             // One coroutine per card moves them all at once; this routine itself ends after a
             // frame.
-            Add(new Coroutine(SingleRecalculate(i, 10f)));
+            _moves.Start(this, SingleRecalculate(i, 10f));
         }
         yield return null;
     }
@@ -122,7 +133,7 @@ public class DynamicHandManager : Entity
         for (var i = 0; i < Hand.Count; i++)
         {
             if(!exclude.Contains(Hand[i]))
-                Add(new Coroutine(SingleRecalculate(i, 50f)));
+                _moves.Start(this, SingleRecalculate(i, 50f));
         }
         yield return null;
     }

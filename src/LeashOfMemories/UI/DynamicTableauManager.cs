@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Celeste.Mod.LeashOfMemories.Game;
+using Celeste.Mod.LeashOfMemories.Utils;
 using Microsoft.Xna.Framework;
 using Monocle;
 
@@ -18,6 +19,11 @@ public class DynamicTableauManager : Entity
     public List<Card> Hand;
 
     public Coroutine RecalculatePositionsCoroutine;
+
+    /// <summary>
+    /// A batch's placing and the per-card moves, which index Hand: a new layout stops them first.
+    /// </summary>
+    private readonly LayoutMoves _moves = new();
 
     public DynamicTableauManager(PlayerManager mgr)
     {
@@ -53,6 +59,7 @@ public class DynamicTableauManager : Entity
         {
             base.Remove(RecalculatePositionsCoroutine);
         }
+        _moves.Stop(this);
         base.Add(RecalculatePositionsCoroutine = new Coroutine(SequentialRecalculate()));
     }
 
@@ -84,6 +91,7 @@ public class DynamicTableauManager : Entity
         {
             base.Remove(RecalculatePositionsCoroutine);
         }
+        _moves.Stop(this);
         base.Add(RecalculatePositionsCoroutine = new Coroutine(SequentialRecalculate()));
     }
 
@@ -103,10 +111,11 @@ public class DynamicTableauManager : Entity
         {
             base.Remove(RecalculatePositionsCoroutine);
         }
+        _moves.Stop(this);
         // Cards already in the column move fast at speed 50 while the new ones are placed one at a
         // time.
-        base.Add(new Coroutine(SimultaneousRecalculate(cardsL)));
-        base.Add(new Coroutine(SequentialRecalculate(cardsL)));
+        _moves.Start(this, SimultaneousRecalculate(cardsL));
+        _moves.Start(this, SequentialRecalculate(cardsL));
     }
 
     public void Remove(Card card)
@@ -116,6 +125,7 @@ public class DynamicTableauManager : Entity
         {
             base.Remove(RecalculatePositionsCoroutine);
         }
+        _moves.Stop(this);
         base.Add(RecalculatePositionsCoroutine = new Coroutine(SimultaneousRecalculate()));
     }
 
@@ -149,7 +159,7 @@ public class DynamicTableauManager : Entity
     {
         for (var i = 0; i < Hand.Count; i++)
         {
-            Add(new Coroutine(SingleRecalculate(i, 10f)));
+            _moves.Start(this, SingleRecalculate(i, 10f));
         }
         yield return null;
     }
@@ -160,7 +170,7 @@ public class DynamicTableauManager : Entity
         for (var i = 0; i < Hand.Count; i++)
         {
             if(!exclude.Contains(Hand[i]))
-                Add(new Coroutine(SingleRecalculate(i, 50f)));
+                _moves.Start(this, SingleRecalculate(i, 50f));
         }
         yield return null;
     }
