@@ -233,6 +233,15 @@ public class CardGameTests
         using var play = new Play(Rooms);
         play.Run("frames 150");
         var game = play.Get<GameStateManager>();
+        // Two Fluffy Body Aces at a round's start: a card the first raised is not raised again.
+        FaceCard bodyAce = new BodyAce().Initialize();
+        bodyAce.Modifier = Modifier.Fluffy;
+        game.Player1.AddToTableau([bodyAce, bodyAce]);
+        Calc.Random = new System.Random(1);
+        game.Player1.InvokeEffectStack(EffectPhase.RoundStart, EffectOrder.Instant);
+        Assert.All(game.Player1.Hand, c => Assert.True(((NumberCard)c).Rarity <= Rarity.Uncommon));
+        Assert.Equal(8, game.UIHand.Hand.Count);
+        game.Player1.Tableau.Clear();
         // Ego Three: the discard pile goes into the deck, and off the pile.
         game.Player1.DiscardCards([new NumberCard { Rank = 9, Value = 9, Suit = Card.Suit.Mind, Owner = Players.P1 }]);
         int deck = game.Player1.Deck.Count;
@@ -261,11 +270,11 @@ public class CardGameTests
 
         // Two Ego Queens after a bark: the first raises the redrawn card, the second finds it raised.
         game.Player1.AddToTableau([new EgoQueen().Initialize(), new EgoQueen().Initialize()]);
-        var won = new NumberCard { Rank = 7, Value = 7, Suit = Card.Suit.Spirit, Owner = Players.P1 };
+        var won = new NumberCard { Rank = 7, Value = 20, Suit = Card.Suit.Spirit, Owner = Players.P1 };
         game.Player1.DiscardCards([won]);
         game.Player1.Bark(game.Player1.Hand[0]);
         game.Player1.Bark(game.Player1.Hand[1]);
-        Assert.Single(game.Player1.Hand, c => c is NumberCard { Rank: 7, Suit: Card.Suit.Spirit, Rarity: Rarity.Uncommon });
+        Assert.Single(game.Player1.Hand, c => c is NumberCard { Value: 20, Rarity: Rarity.Uncommon });
     }
 
     [Fact]

@@ -160,6 +160,11 @@ public class BodyAce : Toy
             if (Calc.Chance(Calc.Random, seedChance / 3))
             {
                 int? index = state[Game.Players.P1]?.SortedHand.IndexOfValue(possibleCards[i]);
+                // A card that left the hand, or was replaced by an earlier raise, is not found.
+                if (index is null or < 0)
+                {
+                    continue;
+                }
                 var stateCopy = state;
                 UI.Card x1 = state.UIHand.Hand.Find(f => f.CardData == stateCopy[Game.Players.P1]?.SortedHand.GetValueAtIndex(index.GetValueOrDefault()));
 
