@@ -268,6 +268,16 @@ public class CardGameTests
         Assert.Equal([(11, Card.Suit.Mind), (12, Card.Suit.Mind), (13, Card.Suit.Body)], game.Player1.Tableau.Take(3).Select(f => (f.Rank, f.Suit)));
         Assert.Equal(4, game.Player1.Tableau.Count);
 
+        // A Spirit King copying a power is still found by Spirit Three.
+        game.Player1.Tableau.Clear();
+        game.Player1.AddToTableau([king]);
+        game.UITableau.Add(new Card(Vector2.Zero, king));
+        ICardData spiritKing = new SpiritKing().Initialize();
+        Hold(game, spiritKing);
+        game.Player1.Fetch(spiritKing);
+        for (int i = 0; i < 4; i++) game.Player1.Treat(new SpiritThree().Initialize());
+        Assert.Equal([(13, Card.Suit.Spirit), (13, Card.Suit.Body)], game.Player1.Tableau.Select(f => (f.Rank, f.Suit)));
+
         // Two Ego Queens after a bark: the first raises the redrawn card, the second finds it raised.
         game.Player1.AddToTableau([new EgoQueen().Initialize(), new EgoQueen().Initialize()]);
         var won = new NumberCard { Rank = 7, Value = 20, Suit = Card.Suit.Spirit, Owner = Players.P1 };

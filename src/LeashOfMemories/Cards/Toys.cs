@@ -107,8 +107,10 @@ public class SpiritKing : Toy
         // Copies a power only when the top card is this Spirit King.
         if (card.Rank == 13 && card.Suit == Card.Suit.Spirit)
         {
+            FaceCard old = card;
             // ToList lists the stack from the top down, so Last is the card pushed earliest.
             card.Power = state.Player1.Tableau.ToList().Last().Power;
+            RebuildUICard(state, old, card);
         }
 
         state[Players.P1]?.Tableau.Pop();
@@ -135,7 +137,9 @@ public class SpiritAce : Toy
         // power.
         if (card.Rank == 14 && card.Suit == Card.Suit.Spirit && state.Player1.Tableau.Count > 1)
         {
+            FaceCard old = card;
             card.Power = state.Player1.Tableau.ToList()[1].Power;
+            RebuildUICard(state, old, card);
         }
 
         state[Players.P1]?.Tableau.Pop();

@@ -47,6 +47,22 @@ public abstract class Toy
             GardaRioModule.Session.MetaState.Money++;
         }
     }
+
+    /// <summary>
+    /// A tableau card's UI card holds a copy of its data. After the data changes, the UI card is
+    /// rebuilt at the same position, so that powers looking it up by value still find it.
+    /// </summary>
+    protected static void RebuildUICard(Game.GameStateManager state, Game.FaceCard old, Game.FaceCard changed)
+    {
+        UI.Card originalCard = state.UITableau.Hand.Find(f => f.CardData.Equals(old));
+        if (originalCard == null)
+        {
+            return;
+        }
+        state.UITableau.Remove(originalCard);
+        state.UITableau.Add(new UI.Card(originalCard.Position, changed));
+        state.Scene.Remove(originalCard);
+    }
 }
 
 public static class Toys
