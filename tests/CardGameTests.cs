@@ -118,6 +118,21 @@ public class CardGameTests
     }
 
     [Fact]
+    public void A_second_click_on_the_card_barked_with_waits_for_another_card()
+    {
+        using var play = new Play(Rooms);
+        play.Run("frames 150");
+        var game = play.Get<GameStateManager>();
+        Card face = Hold(game, new SpiritQueen().Initialize());
+        play.Run("frames 90");
+        play.Run(Click(BarkButton) + "\n" + Click(face.Position) + "\n" + Click(face.Position));
+        Assert.Same(face.CardData, game.Player1.Barked);
+        Card other = game.UIHand.Hand.First(c => c != face);
+        play.Run(Click(other.Position));
+        Assert.Equal([face.CardData, other.CardData], game.Player1.Deck.TakeLast(2));
+    }
+
+    [Fact]
     public void Suits_and_rarity_decide_which_card_beats_the_lead()
     {
         Assert.True(Card.Suit.Body.SuitEquals(Card.Suit.None));
@@ -242,13 +257,14 @@ public class CardGameTests
         Assert.All(game.Player1.Hand, c => Assert.True(((NumberCard)c).Rarity <= Rarity.Uncommon));
         Assert.Equal(8, game.UIHand.Hand.Count);
         game.Player1.Tableau.Clear();
-        // Ego Three: the discard pile goes into the deck, and off the pile.
-        game.Player1.DiscardCards([new NumberCard { Rank = 9, Value = 9, Suit = Card.Suit.Mind, Owner = Players.P1 }]);
+        // Ego Three: the discard pile goes into the deck, and off the pile; a card won from player two becomes player one's.
+        game.Player1.DiscardCards([new NumberCard { Rank = 9, Value = 21, Suit = Card.Suit.Mind, Owner = Players.P2 }]);
         int deck = game.Player1.Deck.Count;
         Card egoThree = Hold(game, new EgoThree().Initialize());
         play.Run("frames 60\n" + Click(egoThree.Position));
         Assert.Empty(game.Player1.Discard);
         Assert.Equal(deck + 1, game.Player1.Deck.Count);
+        Assert.Equal(Players.P1, game.Player1.Deck.Single(c => c.Value == 21).Owner);
 
         // Spirit Three: the toy it picks takes a modifier in its own place, above or below the others.
         FaceCard spiritJack = new SpiritJack().Initialize(), king = new BodyKing().Initialize(), queen = new MindQueen().Initialize();

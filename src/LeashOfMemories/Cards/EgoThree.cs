@@ -11,8 +11,10 @@ public class EgoThree : Treat {
     public override EffectPhase Phase => EffectPhase.Instant;
 
     public override void EffectFunc(Modifier mod, ref GameStateManager state) {
-        // The discard goes to the front of the deck, and the deck is shuffled and rebuilt.
+        // The discard goes to the front of the deck, and the deck is shuffled and rebuilt. A card
+        // won from the opponent becomes player one's.
         foreach (var card in state[Players.P1].Discard) {
+            card.Owner = Players.P1;
             state[Players.P1].Deck.AddFirst(card);
         }
         state[Players.P1].Discard.Clear();

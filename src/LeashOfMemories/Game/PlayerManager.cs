@@ -219,8 +219,9 @@ public class PlayerManager : Component
     }
     public void Bark(ICardData c1)
     {
-        // Bark takes two calls: the first only remembers the card, the second swaps both.
-        if (Barked == null)
+        // Bark takes two calls with two cards: the first only remembers the card, the second swaps
+        // both. A face card stays clickable, so clicking it again leaves it remembered.
+        if (Barked == null || Barked == c1)
         {
             Barked = c1;
             return;
