@@ -221,12 +221,8 @@ public class CardGameTests
         using var play = new Play(Rooms);
         play.Run("frames 150");
         var game = play.Get<GameStateManager>();
-        TreatCard treat = new MindThree().Initialize();
-        treat.Owner = Players.P1;
-        game.Player1.SortedHand.Add(treat.Rank, treat);
-        game.UIHand.Add(new Card(game.Deck.Top, treat));
+        Card card = Hold(game, new MindThree().Initialize());
         play.Run("frames 60");
-        Card card = game.UIHand.Hand.First(c => c.CardData is TreatCard);
         play.Run(Click(card.Position) + "\nframes 5");
         Assert.DoesNotContain(card, game.UIHand.Hand);
         Assert.True(game.RoundOver || game.State.PreviousLead.Suit == Card.Suit.None);
