@@ -22,7 +22,7 @@ public class QuickTimeAndWipeTests
     {
         using var play = new Play(Play.Room("a_00", Zone(50, 150, 2, ", \"Slowdown\": 0.5")));
         play.Run("frames 3");
-        Assert.Null(play.Get<GuardRail>());
+        Assert.Null(play.Get<QuickTimeEvent>());
         Assert.Equal(Engine.RawDeltaTime * 0.5f, Engine.DeltaTime, 5);
         Assert.Contains("DASH ", Hud());
         Assert.Contains("(1.0s)", Hud());
@@ -60,8 +60,8 @@ public class QuickTimeAndWipeTests
     [Fact]
     public void Dash_directions_must_match_in_sign_on_both_axes()
     {
-        Assert.Equal(new Vector2(1, -1), GuardRailManager.GetDirForButton(1));
-        Assert.Equal(new Vector2(-1, 0), GuardRailManager.GetDirForButton(6));
+        Assert.Equal(new Vector2(1, -1), QuickTimeEventManager.GetDirForButton(1));
+        Assert.Equal(new Vector2(-1, 0), QuickTimeEventManager.GetDirForButton(6));
         using var play = new Play(Play.Room("a_00", Zone(40, 155, 1)));
         play.Run("frames 2\naim 1 0\npress dash\nframes 1");
         Assert.False(play.Level.Session.GetFlag("done1"));

@@ -13,12 +13,12 @@ namespace Celeste.Mod.WeldeLix {
     /// the tracker and queue tasks on it.
     /// </summary>
     [Tracked(false)]
-    public class GuardRailManager : Entity {
+    public class QuickTimeEventManager : Entity {
         
         /// <summary>
         /// Per-zone challenge. ButtonType 0-7 is a dash direction, 8 is Jump and 9 is Grab.
         /// </summary>
-        public class GuardRailTask {
+        public class QuickTimeEventTask {
             public int ButtonType;
             public bool IsHold;
             public TaskState State;
@@ -33,11 +33,11 @@ namespace Celeste.Mod.WeldeLix {
 
         public enum TaskState { AwaitingPress, Holding, AwaitingRelease }
 
-        private List<GuardRailTask> tasks = new List<GuardRailTask>();
+        private List<QuickTimeEventTask> tasks = new List<QuickTimeEventTask>();
         private TimeRateModifier timeModifier;
         private bool modifyingTimeRate = false;
 
-        public GuardRailManager() {
+        public QuickTimeEventManager() {
             // HUD draws in screen space for the prompts, and Global keeps pending tasks and the
             // slowdown across room transitions.
             Tag = Tags.HUD | Tags.Global;
@@ -67,7 +67,7 @@ namespace Celeste.Mod.WeldeLix {
                 return;
             }
 
-            tasks.Add(new GuardRailTask {
+            tasks.Add(new QuickTimeEventTask {
                 ButtonType = button,
                 IsHold = isHold,
                 State = TaskState.AwaitingPress,
@@ -296,29 +296,29 @@ namespace Celeste.Mod.WeldeLix {
                     else
                         dirTex = Input.GuiDirection(GetDirForButton(task.ButtonType));
 
-                    // The timer text goes into prefix, and it is drawn after the icon.
+                    // The timer text goes into suffix, which is drawn after the icon.
                     string actionWord = "";
-                    string prefix = "";
+                    string suffix = "";
                     Color color = Color.White;
 
                     if (task.State == TaskState.AwaitingPress) {
                         actionWord = task.ButtonType <= 7 ? "DASH " : "PRESS ";
-                        prefix = $" ({task.TimeLeft:F1}s)";
+                        suffix = $" ({task.TimeLeft:F1}s)";
                         color = Color.Yellow;
                     } else if (task.State == TaskState.Holding) {
                         actionWord = "HOLD ";
                         color = Color.LimeGreen;
                     } else if (task.State == TaskState.AwaitingRelease) {
                         actionWord = "RELEASE ";
-                        prefix = $" ({task.TimeLeft:F1}s)";
+                        suffix = $" ({task.TimeLeft:F1}s)";
                     color = Color.Orange;
                     }
 
                     float scale = 0.75f;
                     float actionW = ActiveFont.Measure(actionWord).X * scale;
                     float dirW = dirTex != null ? dirTex.Width * scale : 0f;
-                    float prefixW = ActiveFont.Measure(prefix).X * scale;
-                    float totalWidth = actionW + dirW + prefixW;
+                    float suffixW = ActiveFont.Measure(suffix).X * scale;
+                    float totalWidth = actionW + dirW + suffixW;
 
                     // This centres the whole row horizontally on the player.
                     Vector2 pos = playerPos + new Vector2(-totalWidth / 2f, yOffset);
@@ -334,8 +334,8 @@ namespace Celeste.Mod.WeldeLix {
                         pos.X += dirW;
                     }
                     
-                    if (!string.IsNullOrEmpty(prefix)) {
-                        ActiveFont.DrawOutline(prefix, pos, new Vector2(0f, 0.5f), Vector2.One * scale, color, 2f, Color.Black);
+                    if (!string.IsNullOrEmpty(suffix)) {
+                        ActiveFont.DrawOutline(suffix, pos, new Vector2(0f, 0.5f), Vector2.One * scale, color, 2f, Color.Black);
                     }
                 }
             }
@@ -343,7 +343,7 @@ namespace Celeste.Mod.WeldeLix {
     }
     
     [CustomEntity("AuroraHelper/QuickTimeEvent")]
-    public class GuardRail : Entity {
+    public class QuickTimeEvent : Entity {
         private int buttonType;
         private bool hold;
         private float slowdownTime;
@@ -355,7 +355,7 @@ namespace Celeste.Mod.WeldeLix {
         private bool teleportX;
         private bool teleportY;
 
-        public GuardRail(EntityData data, Vector2 offset) : base(data.Position + offset) {
+        public QuickTimeEvent(EntityData data, Vector2 offset) : base(data.Position + offset) {
             // The zone needs at least one node; the first node only sets the radius.
             var targetPos = data.NodesOffset(offset);
 
@@ -375,8 +375,8 @@ namespace Celeste.Mod.WeldeLix {
 
         public override void Awake(Scene scene) {
             base.Awake(scene);
-            if (scene.Tracker.GetEntity<GuardRailManager>() == null)
-                scene.Add(new GuardRailManager());
+            if (scene.Tracker.GetEntity<QuickTimeEventManager>() == null)
+                scene.Add(new QuickTimeEventManager());
         }
 
         public override void Update() {
@@ -391,7 +391,7 @@ namespace Celeste.Mod.WeldeLix {
             // The teleport target is the zone's own centre, not the node. Removing the zone makes
             // it fire once per load.
             if (!triggered && CollideFirst<Player>() != null) {
-                Scene.Tracker.GetEntity<GuardRailManager>()?.AddTask(buttonType, hold, slowdownTime, slowdownRate, Position, flagAfter, teleportX, teleportY);
+                Scene.Tracker.GetEntity<QuickTimeEventManager>()?.AddTask(buttonType, hold, slowdownTime, slowdownRate, Position, flagAfter, teleportX, teleportY);
                 RemoveSelf();
             }
         }
