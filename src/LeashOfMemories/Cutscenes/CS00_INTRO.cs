@@ -20,14 +20,14 @@ public class CS00_INTRO : CutsceneEntity
         level.OnEndOfFrame += () => {
             level.TeleportTo(level.Tracker.GetEntity<Player>(), "a_00", Player.IntroTypes.WakeUp);
             Engine.Scene.OnEndOfFrame += () => {
-                Engine.Scene.Tracker.GetEntity<Player>().Add(new Coroutine(Routine2(Engine.Scene as Level)));
+                Engine.Scene.Tracker.GetEntity<Player>().Add(new Coroutine(TutorialRoutine(Engine.Scene as Level)));
             };
         };
     }
 
     public IEnumerator Routine(Level level)
     {
-        level.Tracker.GetEntity<Player>().StateMachine.State = 11;
+        level.Tracker.GetEntity<Player>().StateMachine.State = Player.StDummy;
 
         yield return 1f;
 
@@ -44,7 +44,7 @@ public class CS00_INTRO : CutsceneEntity
         EndCutscene(level);
     }
 
-    public IEnumerator Routine2(Level level)
+    public IEnumerator TutorialRoutine(Level level)
     {
         level.Tracker.GetEntity<Paw>().Disabled = true;
         yield return Textbox.Say("grog_LeashOfMemories_tutorialLMAO");

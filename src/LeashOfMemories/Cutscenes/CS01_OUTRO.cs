@@ -11,7 +11,7 @@ public class CS01_OUTRO : CutsceneEntity
 {
     public override void OnBegin(Level level)
     {
-        Add(new Coroutine(Routine1(level)));
+        Add(new Coroutine(Routine(level)));
     }
 
     public override void OnEnd(Level level)
@@ -19,9 +19,9 @@ public class CS01_OUTRO : CutsceneEntity
         level.Session.SetFlag("grogEndingD", true);
     }
 
-    public IEnumerator Routine1(Level level)
+    public IEnumerator Routine(Level level)
     {
-        level.Tracker.GetEntity<Player>().StateMachine.State = 11;
+        level.Tracker.GetEntity<Player>().StateMachine.State = Player.StDummy;
         
         yield return 2f;
         level.Session.SetFlag("grogEndingA", true);

@@ -26,7 +26,7 @@ public class CS_Garrodex_Ending : CutsceneEntity
     /// </summary>
     public override void OnBegin(Level level)
     {
-        Player.StateMachine.State =  Player.StDummy;
+        Player.StateMachine.State = Player.StDummy;
         Player.StateMachine.Locked = true;
         Add(new Coroutine(Cutscene(level)));
     }
@@ -40,11 +40,11 @@ public class CS_Garrodex_Ending : CutsceneEntity
         // The room must contain cutscene nodes named "far" and "sit".
         Vector2 fartherPos = CutsceneNode.Find("far").Position;
         yield return Player.DummyWalkTo(fartherPos.X);
-        yield return(1f);
+        yield return 1f;
 
         // ApproachAndSit runs as a trigger during the dialogue.
         yield return Textbox.Say("RivalContest2026_garrodex_ending", ApproachAndSit);
-        yield return(1f);
+        yield return 1f;
         // A skip jumps past this step, so OnEnd removes the dash blocks only when WasSkipped.
         foreach (DashBlock dashBlock in level.Tracker.GetEntitiesTrackIfNeeded<DashBlock>())
         {
@@ -76,9 +76,8 @@ public class CS_Garrodex_Ending : CutsceneEntity
 
     public override void OnEnd(Level level)
     {
-        // State 0 is the player's normal state.
         Player.StateMachine.Locked = false;
-        Player.StateMachine.State = 0;
+        Player.StateMachine.State = Player.StNormal;
 
         if (WasSkipped)
         {
