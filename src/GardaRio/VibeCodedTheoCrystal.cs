@@ -71,14 +71,11 @@ public class VibeCodedTheoCrystal : TheoCrystal
 
 	private void CreateHelper(Scene scene)
 	{
-		Scene targetScene = scene;
-		PetHelper newHelper = new PetHelper(this)
+		helper = new PetHelper(this)
 		{
 			Depth = 20
 		};
-		PetHelper petHelper;
-		helper = (petHelper = newHelper);
-		targetScene.Add(petHelper);
+		scene.Add(helper);
 	}
 
 	private void CreatePettable()
@@ -126,7 +123,6 @@ public class VibeCodedTheoCrystal : TheoCrystal
 	private static void TheoCrystal_Update(ILContext il)
 	{
 		var cursor = new ILCursor(il);
-		cursor.DefineLabel();
 		
 		// After the dog's get_Left is read in TheoCrystal.Update, the value is swapped through
 		// DogBoundsLeft. Other crystals get their value back unchanged.
@@ -173,7 +169,6 @@ public class VibeCodedTheoCrystal : TheoCrystal
 	private static void Level_EnforceBounds(ILContext il)
 	{
 		var cursor = new ILCursor(il);
-		cursor.DefineLabel();
 
 		// The player's get_Left in Level.EnforceBounds is routed through EnforceBoundsLeft.
 		if (cursor.TryGotoNextBestFit(
@@ -241,7 +236,7 @@ public class VibeCodedTheoCrystal : TheoCrystal
 
 	private static bool CheckForDog(TheoCrystal self)
 	{
-		if (self is VibeCodedTheoCrystal vibeCrystal)
+		if (self is VibeCodedTheoCrystal)
 		{
 			return true;
 		}
@@ -279,10 +274,10 @@ public class VibeCodedTheoCrystal : TheoCrystal
 			}
 			(Scene as Level).Session.SetFlag("specialflag_woof", false);
 			yield return null;
-			Player entity = Scene.Tracker.GetEntity<Player>();
-			if (entity is not null)
+			Player player = Scene.Tracker.GetEntity<Player>();
+			if (player is not null)
 			{
-				flip = entity.X < base.CenterX;
+				flip = player.X < base.CenterX;
 			}
 			Audio.Play("event:/modded/sunset_doggy/woof", base.Center);
 			squish = new Vector2(1.3f, 0.7f);
@@ -302,14 +297,14 @@ public class VibeCodedTheoCrystal : TheoCrystal
 	public override void Awake(Scene scene)
 	{
 		base.Awake(scene);
-		Player entity = ((Level)(base.Scene)).Tracker.GetEntity<Player>();
+		Player player = Scene.Tracker.GetEntity<Player>();
 		bool foundHeldDog = false;
-		foreach (TheoCrystal entity2 in ((Level)(base.Scene)).Tracker.GetEntities<TheoCrystal>())
+		foreach (TheoCrystal crystal in Scene.Tracker.GetEntities<TheoCrystal>())
 		{
-			if (entity2 is VibeCodedTheoCrystal && entity2.Hold.IsHeld)
+			if (crystal is VibeCodedTheoCrystal && crystal.Hold.IsHeld)
 			{
 				foundHeldDog = true;
-				if (entity2 != this)
+				if (crystal != this)
 				{
 					RemoveSelf();
 				}
@@ -317,11 +312,11 @@ public class VibeCodedTheoCrystal : TheoCrystal
 		}
 		
 		// if no dog is held, keep only the dog nearest to the player
-		if (!foundHeldDog && entity is not null)
+		if (!foundHeldDog && player is not null)
 		{
-			foreach (TheoCrystal entity3 in ((Level)(base.Scene)).Tracker.GetEntities<TheoCrystal>())
+			foreach (TheoCrystal crystal in Scene.Tracker.GetEntities<TheoCrystal>())
 			{
-				if (entity3 != this && entity3 is VibeCodedTheoCrystal && entity3 == ((Level)(base.Scene)).Tracker.GetNearestEntity<TheoCrystal>(entity.Center))
+				if (crystal != this && crystal is VibeCodedTheoCrystal && crystal == Scene.Tracker.GetNearestEntity<TheoCrystal>(player.Center))
 				{
 					RemoveSelf();
 				}
@@ -333,10 +328,10 @@ public class VibeCodedTheoCrystal : TheoCrystal
 		// This runs after every entity has been placed, so the dog starts out facing the player.
 		scene.OnEndOfFrame += () =>
 		{
-			Player entity4 = scene.Tracker.GetEntity<Player>();
-			if (entity4 is not null)
+			Player playerAtFrameEnd = scene.Tracker.GetEntity<Player>();
+			if (playerAtFrameEnd is not null)
 			{
-				if (entity4.CenterX <= CenterX)
+				if (playerAtFrameEnd.CenterX <= CenterX)
 				{
 					flip = true;
 					return;
@@ -359,7 +354,7 @@ public class VibeCodedTheoCrystal : TheoCrystal
 
 	public override void Update()
 	{
-		Player entity = base.Scene.Tracker.GetEntity<Player>();
+		Player player = base.Scene.Tracker.GetEntity<Player>();
 		// The helper is rebuilt whenever it has left the scene.
 		if (helper is null || helper.Scene is null)
         {
@@ -376,16 +371,16 @@ public class VibeCodedTheoCrystal : TheoCrystal
 		{
 			base.Depth = -20;
 		}
-		float num = base.Position.X - prevPos.X;
+		float movedX = base.Position.X - prevPos.X;
 		if (Hold.IsHeld)
 		{
 			flip = Hold.Holder?.Facing == Facings.Left;
 		}
-		else if (num > 0f)
+		else if (movedX > 0f)
 		{
 			flip = false;
 		}
-		else if (num < 0f)
+		else if (movedX < 0f)
 		{
 			flip = true;
 		}
@@ -409,7 +404,7 @@ public class VibeCodedTheoCrystal : TheoCrystal
 
 		// debounce the pet prompt so it does not frequently show and hide
 		// while controls act upon a dodgy floor edge
-		if (OnGround() && !Hold.IsHeld && entity is not null && entity.OnGround() && !dead && (Scene as Level).Session.GetFlag("enable_dog_petting"))
+		if (OnGround() && !Hold.IsHeld && player is not null && player.OnGround() && !dead && (Scene as Level).Session.GetFlag("enable_dog_petting"))
 		{
 			// The prompt appears only after 0.35 s of all conditions holding; any break resets the
 			// wait.
@@ -427,7 +422,7 @@ public class VibeCodedTheoCrystal : TheoCrystal
 		}
 	
 		// kill dog if they fall off the bottom of the room
-		if (base.Top > (Scene as Level).Camera.Bottom + 16f && entity is not null && base.Top > entity.Bottom + 16f)
+		if (base.Top > (Scene as Level).Camera.Bottom + 16f && player is not null && base.Top > player.Bottom + 16f)
 		{
 			Die();
 		}
@@ -437,7 +432,7 @@ public class VibeCodedTheoCrystal : TheoCrystal
 	public override void Render()
 	{
         // A negative X scale mirrors the sprite; squish is applied on top of it.
-        sprite.Scale = squish * new Vector2((float)(flip ? (-1) : 1), 1f);
+        sprite.Scale = squish * new Vector2(flip ? -1f : 1f, 1f);
 		sprite.DrawSimpleOutline();
 		base.Render();
 	}
