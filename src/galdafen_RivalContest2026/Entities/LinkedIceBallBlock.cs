@@ -410,9 +410,8 @@ public class LinkedIceBallBlock : Solid
 			bool usingSeed = false;
 			if (seed.HasValue)
 			{
-				int seedInt = seed.GetValueOrDefault();
 				usingSeed = true;
-				Calc.PushRandom(seedInt);
+				Calc.PushRandom(seed.Value);
 			}
 			for (int x = 0; x < tilesX; x++)
 			{

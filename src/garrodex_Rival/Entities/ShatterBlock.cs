@@ -14,13 +14,13 @@ public class ShatterBlock : Solid
     public ShatterBlock(EntityData data, Vector2 offset) : base(data.Position + offset, data.Width, data.Height, false)
     {
         MTexture block = GFX.Game["objects/switchgate/block"];
-        this.nineSlice = new MTexture[3, 3];
+        nineSlice = new MTexture[3, 3];
         for (int i = 0; i < 3; i++)
         {
             for (int j = 0; j < 3; j++)
             {
                 // Cuts the 24x24 gate texture into a 3x3 grid of 8 px tiles.
-                this.nineSlice[i, j] = block.GetSubtexture(new Rectangle(i * 8, j * 8, 8, 8));
+                nineSlice[i, j] = block.GetSubtexture(new Rectangle(i * 8, j * 8, 8, 8));
             }
         }
         Add(openSfx = new SoundSource());
@@ -31,7 +31,7 @@ public class ShatterBlock : Solid
         base.Update();
         // The block stays solid while any ShatteredHeart exists. Once none remain, it shatters a
         // single time.
-        List<Entity> heartList = base.Scene.Tracker.GetEntitiesTrackIfNeeded<ShatteredHeart>();
+        List<Entity> heartList = Scene.Tracker.GetEntitiesTrackIfNeeded<ShatteredHeart>();
         if (heartList == null || heartList.Count < 1)
         {
             if (!Collidable)
@@ -42,11 +42,11 @@ public class ShatterBlock : Solid
             Visible = false;
 
             // One debris piece per 8 px tile, so a 16x24 block gives 2x3 = 6 pieces.
-            for (int m = 0; (float)m < Width / 8f; m++)
+            for (int x = 0; x < Width / 8f; x++)
             {
-                for (int n = 0; (float)n < Height / 8f; n++)
+                for (int y = 0; y < Height / 8f; y++)
                 {
-                    Debris debris = new Debris().orig_Init(Position + new Vector2(4 + m * 8, 4 + n * 8), '1', true).BlastFrom(Center);
+                    Debris debris = new Debris().orig_Init(Position + new Vector2(4 + x * 8, 4 + y * 8), '1', true).BlastFrom(Center);
                     debris.image.Texture = GFX.Game["debris/4"];
                     Scene.Add(debris);
                 }
@@ -65,15 +65,15 @@ public class ShatterBlock : Solid
         base.Render();
         // The first column uses tile 0, middle columns tile 1 and the last column tile 2. A width
         // of 24 gives columns 0, 1, 2. A width of 8 gives only column 2.
-        float num = Collider.Width / 8f - 1f;
-        float num2 = Collider.Height / 8f - 1f;
-        for (int i = 0; (float)i <= num; i++)
+        float lastColumn = Collider.Width / 8f - 1f;
+        float lastRow = Collider.Height / 8f - 1f;
+        for (int i = 0; i <= lastColumn; i++)
         {
-            for (int j = 0; (float)j <= num2; j++)
+            for (int j = 0; j <= lastRow; j++)
             {
-                int num3 = ((float)i < num) ? Math.Min(i, 1) : 2;
-                int num4 = ((float)j < num2) ? Math.Min(j, 1) : 2;
-                nineSlice[num3, num4].Draw(Position + Shake + new Vector2(i * 8, j * 8));
+                int tileX = i < lastColumn ? Math.Min(i, 1) : 2;
+                int tileY = j < lastRow ? Math.Min(j, 1) : 2;
+                nineSlice[tileX, tileY].Draw(Position + Shake + new Vector2(i * 8, j * 8));
             }
         }
     }
