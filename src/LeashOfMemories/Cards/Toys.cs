@@ -22,10 +22,10 @@ public class SpiritJack : Toy
     public override void EffectFunc(Modifier mod, ref GameStateManager state)
     {
         // Get the card; default doesn't work if you've drawn a new card here
-        FaceCard? index = state[Players.P1]?.Tableau.ToList().Find(f => f.Rank == 11 && f.Suit == Card.Suit.Spirit);
+        FaceCard? jack = state[Players.P1]?.Tableau.ToList().Find(f => f.Rank == 11 && f.Suit == Card.Suit.Spirit);
         // Matches the UI card whose data equals the Jack found in the tableau. If no UI card
         // matches, the method returns before anything changes.
-        Card? original = state.UITableau.Hand.Find(f => f.CardData.Equals(index));
+        Card? original = state.UITableau.Hand.Find(f => f.CardData.Equals(jack));
         // Random Toy effect
         FaceCard toy = Calc.Random.Choose(Toys.ToyConstructors).Initialize();
         // No effect if Jack isn't on table
@@ -45,7 +45,7 @@ public class SpiritJack : Toy
         state.UITableau.Add(replacement);
         // Modify the guiding data: the toy takes the Jack's place, which need not be the top.
         FaceCard[] tableau = state[Players.P1]!.Tableau.ToArray();
-        tableau[System.Array.IndexOf(tableau, index.GetValueOrDefault())] = toy;
+        tableau[System.Array.IndexOf(tableau, jack.GetValueOrDefault())] = toy;
         state[Players.P1]!.Tableau.Clear();
         state[Players.P1]!.AddToTableau(tableau.Reverse().ToArray());
     }
@@ -167,13 +167,13 @@ public class EgoJack : Toy
 
     public override void EffectFunc(Modifier mod, ref GameStateManager state)
     {
-        PlayerManager? play = state[Players.P1];
-        if (play is null)
+        PlayerManager? player = state[Players.P1];
+        if (player is null)
         {
             return;
         }
         // Only sets the player's flag. Nothing else changes in this call.
-        play._barkDiscard = true;
+        player._barkDiscard = true;
     }
 }
 
@@ -231,13 +231,13 @@ public class EgoKing : Toy
 
     public override void EffectFunc(Modifier mod, ref GameStateManager state)
     {
-        PlayerManager? play = state[Players.P1];
-        if (play is null)
+        PlayerManager? player = state[Players.P1];
+        if (player is null)
         {
             return;
         }
         // Only sets the player's flag. Nothing else changes in this call.
-        play._barkExtra = true;
+        player._barkExtra = true;
     }
 }
 

@@ -182,11 +182,11 @@ public class BodyAce : Toy
                     continue;
                 }
                 var stateCopy = state;
-                UI.Card x1 = state.UIHand.Hand.Find(f => f.CardData == stateCopy[Game.Players.P1]?.SortedHand.GetValueAtIndex(index.GetValueOrDefault()));
+                UI.Card uiCard = state.UIHand.Hand.Find(f => f.CardData == stateCopy[Game.Players.P1]?.SortedHand.GetValueAtIndex(index.GetValueOrDefault()));
 
                 possibleCards[i].Rarity += 1;
-                state.UIHand.Remove(x1);
-                state.UIHand.Add(new UI.Card(x1.Position, possibleCards[i]));
+                state.UIHand.Remove(uiCard);
+                state.UIHand.Add(new UI.Card(uiCard.Position, possibleCards[i]));
                 state[Game.Players.P1]?.SortedHand.RemoveAt(index.GetValueOrDefault());
                 state[Game.Players.P1]?.SortedHand.Add(possibleCards[i].Rank, possibleCards[i]);
             }

@@ -168,21 +168,21 @@ public class BodyThree : Treat
 
     public override void EffectFunc(Modifier mod, ref GameStateManager state)
     {
-        ICardData?[] ffs = new ICardData?[3];
+        ICardData?[] drawn = new ICardData?[3];
         for (int i = 0; i < 3; i++)
         {
             // A failed draw leaves that slot null.
-            if (state[Players.P1]?.TryDraw(out ICardData? play) ?? false)
+            if (state[Players.P1]?.TryDraw(out ICardData? card) ?? false)
             {
-                ffs[i] = play;
+                drawn[i] = card;
             }
         }
 
-        state[Players.P1]?.AddToHand(ffs);
+        state[Players.P1]?.AddToHand(drawn);
         // A ref parameter can't be captured in a lambda, so the lambda reads this copy instead.
         GameStateManager current = state;
         // New UI cards start at the deck's top position.
-        state.UIHand.Add(ffs.Select(d => new Card(current.Deck.Top, d)));
+        state.UIHand.Add(drawn.Select(d => new Card(current.Deck.Top, d)));
     }
 }
 

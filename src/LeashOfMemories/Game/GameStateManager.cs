@@ -51,10 +51,10 @@ public class GameStateManager : Entity
     public GameStateManager() : base(Vector2.Zero)
     {
         
-        MetaState z = GardaRioModule.Session.MetaState;
+        MetaState metaState = GardaRioModule.Session.MetaState;
         // A default MetaState means the session has none yet, and the decks below are built from
         // it.
-        if (z.Equals(default(MetaState)))
+        if (metaState.Equals(default(MetaState)))
         {
             GardaRioModule.Session.MetaState = new MetaState();
             GardaRioModule.Session.MetaState.Initialize();
@@ -202,18 +202,18 @@ public class GameStateManager : Entity
             else
             {
                 DiscardManager pile = winner == Players.P1 ? P1Discard : P2Discard;
-                PlayerManager wp = winner == Players.P1 ? Player1 : Player2;
+                PlayerManager winningPlayer = winner == Players.P1 ? Player1 : Player2;
                 
                 // With RedrawLoss, if P2 wins the round, P1's RecentChase card goes back to P1's
                 // hand instead of to P2's pile, and so leaves the logic play area too.
-                if (RedrawLoss && wp == Player2)
+                if (RedrawLoss && winningPlayer == Player2)
                 {
-                    Card famCard = UIPlayArea.Area.FirstOrDefault(f => f.CardData is NumberCard chased && chased.Equals(Player1.RecentChase));
-                    if (famCard != null)
+                    Card chasedCard = UIPlayArea.Area.FirstOrDefault(f => f.CardData is NumberCard chased && chased.Equals(Player1.RecentChase));
+                    if (chasedCard != null)
                     {
-                        UIPlayArea.Remove(famCard);
-                        UIHand.Add(famCard);
-                        Player1.SortedHand.Add(famCard.CardData.Rank, famCard.CardData);
+                        UIPlayArea.Remove(chasedCard);
+                        UIHand.Add(chasedCard);
+                        Player1.SortedHand.Add(chasedCard.CardData.Rank, chasedCard.CardData);
                         List<NumberCard> rest = State.PlayArea.ToList();
                         rest.Remove(Player1.RecentChase);
                         State.PlayArea = new Stack<NumberCard>(Enumerable.Reverse(rest));
@@ -223,7 +223,7 @@ public class GameStateManager : Entity
                 UIPlayArea.Area.Clear();
                 // The UI pile takes the visual cards, while DiscardCards takes the logic-side
                 // cards from State.PlayArea.
-                wp.DiscardCards(State.PlayArea.Cast<ICardData>().ToArray());
+                winningPlayer.DiscardCards(State.PlayArea.Cast<ICardData>().ToArray());
             }
             State.PlayArea.Clear();
             // Setting Lead also moves this round's last lead into PreviousLead.
@@ -311,9 +311,9 @@ public class GameStateManager : Entity
     public void PlayCard(ICardData card)
     {
         // Null cards are ignored.
-        if (card is not { } readOnly) return;
+        if (card is null) return;
         
-        switch (readOnly)
+        switch (card)
         {
             case TreatCard treat:
                 // Func takes the manager by ref, and `this` cannot be passed by ref in a class, so

@@ -59,30 +59,30 @@ public class PlayerManager : Component
     /// </summary>
     private Queue<CardPower> GetEffectStack(EffectPhase phase, EffectOrder order)
     {
-        Queue<CardPower> temp = new();
+        Queue<CardPower> effects = new();
         CardPower? maybeKing = null;
         CardPower? maybeAce = null;
-        foreach (var popped in _managed.EffectStack.Where((e) => e.Order == order && e.Phase == phase))
+        foreach (var power in _managed.EffectStack.Where((e) => e.Order == order && e.Phase == phase))
         {
             if (maybeKing == null)
             {
-                maybeKing = popped;
+                maybeKing = power;
             }
-            if (popped.Func == new CardPower.Effect(new Cards.SpiritKing().EffectFunc) && maybeKing != null)
+            if (power.Func == new CardPower.Effect(new Cards.SpiritKing().EffectFunc) && maybeKing != null)
             {
-                temp.Enqueue((CardPower)maybeKing);
+                effects.Enqueue((CardPower)maybeKing);
             }
-            else if (popped.Func == new CardPower.Effect(new Cards.SpiritAce().EffectFunc) && maybeAce != null)
+            else if (power.Func == new CardPower.Effect(new Cards.SpiritAce().EffectFunc) && maybeAce != null)
             {
-                temp.Enqueue((CardPower)maybeAce);
+                effects.Enqueue((CardPower)maybeAce);
             }
             else
             {
-                temp.Enqueue(popped);
+                effects.Enqueue(power);
             }
-            maybeAce = popped;
+            maybeAce = power;
         }
-        return temp;
+        return effects;
     }
     public void InvokeEffectStack(EffectPhase phase, EffectOrder order)
     {
@@ -179,12 +179,12 @@ public class PlayerManager : Component
         // effects are skipped.
         while (_managed.Hand.Count < MaxHandSize)
         {
-            if (!TryDraw(out var temp))
+            if (!TryDraw(out var card))
             {
                 return false;
             }
-            _managed.Hand.Add(temp!.Rank, temp!);
-            added.Add(temp);
+            _managed.Hand.Add(card!.Rank, card!);
+            added.Add(card);
         }
         RecentDraw = added;
         InvokeEffectStack(EffectPhase.Draw, EffectOrder.AfterSelf);
@@ -283,19 +283,19 @@ public class PlayerManager : Component
         // can come straight back.
         for (int index = 0; index < (_barkExtra ? 2 : 1); index++) // bark one is standard
         {
-            if (TryDrawFromDiscard(out var card2))
+            if (TryDrawFromDiscard(out var redrawn))
             {
-                if (_barkRarity && card2 is NumberCard number)
+                if (_barkRarity && redrawn is NumberCard number)
                 {
                     ++number.Rarity;
                 }
-                RecentDraw.Add(card2);
-                _managed.Hand.Add(card2.Rank, card2);
-                _gameState.UIHand.Add(new Card(_gameState.P1Discard.Position, card2));
-                var f = _gameState.P1Discard.Area.Find((Card f) => f.CardData.Equals(card2));
-                _gameState.P1Discard.Remove(f);
-                Scene.Remove(f);
-                card2.Owner = Player;
+                RecentDraw.Add(redrawn);
+                _managed.Hand.Add(redrawn.Rank, redrawn);
+                _gameState.UIHand.Add(new Card(_gameState.P1Discard.Position, redrawn));
+                var discarded = _gameState.P1Discard.Area.Find((Card f) => f.CardData.Equals(redrawn));
+                _gameState.P1Discard.Remove(discarded);
+                Scene.Remove(discarded);
+                redrawn.Owner = Player;
             }
         }
         _gameState.TakenTurn = true;
@@ -453,18 +453,18 @@ public class PlayerManager : Component
             }
         }
         _managed.Hand.RemoveAt(_managed.Hand.IndexOfValue(card));
-        var c = new Card(680 * Vector2.UnitX, card)
+        var played = new Card(680 * Vector2.UnitX, card)
         {
             Collidable = false,
         };
         ArbitraryHandAction(card);
-        Scene.Add(c);
+        Scene.Add(played);
         if (_gameState.UIPlayArea.Area.Any())
         {
             // Lower depth draws in front, so the new card goes on top of the play area.
-            c.Depth = _gameState.UIPlayArea.Area.Min((Card c) => c.Depth) - 1;
+            played.Depth = _gameState.UIPlayArea.Area.Min((Card c) => c.Depth) - 1;
         }
-        _gameState.UIPlayArea.Add(c);
+        _gameState.UIPlayArea.Add(played);
     }
     public void DiscardCards(ICardData[] cards)
     {

@@ -99,8 +99,6 @@ public class ShopManager : Entity
 
     private void CreateCards()
     {
-        Random random = new Random();
-        
         for (int i = 0; i < 3; i++)
         {
             ToyTreatCards[i] = GetTreatCard();
@@ -170,7 +168,7 @@ public class ShopManager : Entity
     private static FaceCard GetFaceCard()
     {
         Random random = new Random();
-        FaceCard card = (Calc.Choose<Toy>(random, Toys.ToyConstructors)).Initialize();
+        FaceCard card = Calc.Choose<Toy>(random, Toys.ToyConstructors).Initialize();
         if (Calc.Chance(random, 0.2f))
         {
             card.Modifier = Calc.Choose<Modifier>(random, Enum.GetValues<Modifier>());

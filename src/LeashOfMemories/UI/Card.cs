@@ -90,7 +90,7 @@ public class Card : Entity
         {
             switch (CardData)
             {
-                case NumberCard numbcard:
+                case NumberCard:
                     return GardaRioModule.Rarity;
                 case FaceCard facecard:
                     switch (facecard.Modifier)
@@ -248,7 +248,7 @@ public class Card : Entity
         {
             switch (CardData)
             {
-                case TreatCard cardData:
+                case TreatCard:
                     // Treat ranks start at 11, so ranks 11 to 13 map to the three icons at indices
                     // 0 to 2. Any other rank is out of range.
                     TreatIcons[CardData.Rank - 11].DrawCentered(new Vector2(WIDTH / 2, HEIGHT / 2));

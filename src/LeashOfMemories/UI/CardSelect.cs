@@ -55,7 +55,7 @@ public class HandSelect : CardSelect
     /// </summary>
     public override void OnLeft()
     {
-        if (Parent.CardData is NumberCard numbcard)
+        if (Parent.CardData is NumberCard)
         {
             return;
         }

@@ -40,7 +40,7 @@ public class DiscardManager : Entity
         Area.Add(card);
         // Monocle collision checks skip non-collidable entities, so a discarded card stops taking
         // part in them.
-        card.Collidable = (false);
+        card.Collidable = false;
         Add(new Coroutine(Routine(card)));
     }
 
@@ -52,7 +52,7 @@ public class DiscardManager : Entity
         
         foreach (Card card in cardsL)
         {
-            card.Collidable = (false);
+            card.Collidable = false;
             Area.Add(card);
         }
         Add(new Coroutine(SequentialRoutine(cardsL)));
@@ -94,23 +94,23 @@ public class DiscardManager : Entity
     {
         base.Render();
         
-        var sc = (_player == Players.P1) ? new Vector2(200f, 360f) : new Vector2(500f, 0f);
+        var scorePosition = (_player == Players.P1) ? new Vector2(200f, 360f) : new Vector2(500f, 0f);
         var dir = (_player == Players.P1) ? -1f : 0.625f;
         // Player1's score sits 64 above its pile at (200, 296); Player2's sits 40 below at (500,
         // 40).
-        sc += dir * 64f * Vector2.UnitY;
+        scorePosition += dir * 64f * Vector2.UnitY;
         
         // Four black copies one pixel apart form an outline; the white copy is drawn last to sit
         // on top.
-        TextUtils.DrawText(sc + Vector2.UnitX, $"{mgr[_player].Score}", Color.Black, Vector2.One,
+        TextUtils.DrawText(scorePosition + Vector2.UnitX, $"{mgr[_player].Score}", Color.Black, Vector2.One,
             TextUtils.Justification.Center);
-        TextUtils.DrawText(sc - Vector2.UnitX, $"{mgr[_player].Score}", Color.Black, Vector2.One,
+        TextUtils.DrawText(scorePosition - Vector2.UnitX, $"{mgr[_player].Score}", Color.Black, Vector2.One,
             TextUtils.Justification.Center);
-        TextUtils.DrawText(sc + Vector2.UnitY, $"{mgr[_player].Score}", Color.Black, Vector2.One,
+        TextUtils.DrawText(scorePosition + Vector2.UnitY, $"{mgr[_player].Score}", Color.Black, Vector2.One,
             TextUtils.Justification.Center);
-        TextUtils.DrawText(sc - Vector2.UnitY, $"{mgr[_player].Score}", Color.Black, Vector2.One,
+        TextUtils.DrawText(scorePosition - Vector2.UnitY, $"{mgr[_player].Score}", Color.Black, Vector2.One,
             TextUtils.Justification.Center);
-        TextUtils.DrawText(sc, $"{mgr[_player].Score}", Color.White, Vector2.One,
+        TextUtils.DrawText(scorePosition, $"{mgr[_player].Score}", Color.White, Vector2.One,
             TextUtils.Justification.Center);
     }
 }

@@ -37,7 +37,7 @@ public class DynamicHandManager : Entity
     {
         // Kept hidden until its layout step makes it visible, so it does not flash at its spawn
         // point.
-        card.Visible = (false);
+        card.Visible = false;
         Hand.Add(card);
         base.Scene.Add(card);
 
@@ -57,7 +57,7 @@ public class DynamicHandManager : Entity
         List<Card> cardsL = cards.ToList();
         foreach (Card card in cardsL)
         {
-            card.Visible = (false);
+            card.Visible = false;
             Hand.Add(card);
             base.Scene.Add(card);
         }
@@ -94,7 +94,7 @@ public class DynamicHandManager : Entity
         var orig = Hand[i].Position;
         // X runs from 572 toward 270 by i / Count and never reaches 270; four cards sit at 572,
         // 496.5, 421 and 345.5.
-        var pos = Calc.LerpClamp(572f, 270f, (float)i / (float)Hand.Count);
+        var pos = Calc.LerpClamp(572f, 270f, (float)i / Hand.Count);
         Hand[i].Visible = true;
         for (float t = 0f; t <= 1f; t += Engine.DeltaTime * speed)
         {
@@ -169,7 +169,7 @@ public class DynamicHandManager : Entity
         {
             // If the manager or its hand is null the comparison is false, so nothing is removed.
             if (_manager?.Hand?.Any(c => c.Equals(card.CardData)) == false)
-                toRemove.Add((card));
+                toRemove.Add(card);
         }
 
         // Removal waits until after the loop because changing a list during foreach throws.

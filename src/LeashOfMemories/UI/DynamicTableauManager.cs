@@ -134,7 +134,7 @@ public class DynamicTableauManager : Entity
         var orig = Hand[i].Position;
         // Y runs from 72 toward 296 by i / Count and never reaches 296; four cards sit at 72, 128,
         // 184 and 240.
-        var pos = Calc.LerpClamp(72f, 296f, (float)i / (float)Hand.Count);
+        var pos = Calc.LerpClamp(72f, 296f, (float)i / Hand.Count);
         for (float t = 0f; t <= 1f; t += Engine.DeltaTime * speed)
         {
             // Lower depth draws in front, so each lower card overlaps the one above it.

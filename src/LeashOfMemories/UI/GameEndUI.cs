@@ -36,7 +36,7 @@ public class GameEndUI : Entity
     public override void Render()
     {
         base.Render();
-        Draw.Rect(Collider, (Color.Black * 0.75f));
+        Draw.Rect(Collider, Color.Black * 0.75f);
         TextUtils.DrawText(TopCenter + 32 * Vector2.UnitY, _text, Color.White, Vector2.One, TextUtils.Justification.Center);
         TextUtils.DrawText(TopCenter + 64 * Vector2.UnitY, $"score: {_score}", Color.White, Vector2.One, TextUtils.Justification.Center);
         TextUtils.DrawText(TopCenter + 96 * Vector2.UnitY, $"money: ${_moneyInterest} interest + ${_money} won", Color.White, Vector2.One, TextUtils.Justification.Center);

@@ -41,7 +41,7 @@ namespace Celeste.Mod.LeashOfMemories.UI
             // Maps the 1920x1080 mouse onto 320x184 and adds the camera. For example, mouse (960,
             // 540) becomes (160, 92) plus the camera position.
             Position.X = (MInput.Mouse.Position.X * 320f) / 1920f + SceneAs<Level>().Camera.Position.X;
-            Position.Y = (MInput.Mouse.Position.Y * 184f) / 1080f + (SceneAs<Level>().Camera.Position).Y;
+            Position.Y = (MInput.Mouse.Position.Y * 184f) / 1080f + SceneAs<Level>().Camera.Position.Y;
 
             //Unhover
             if (_hovered != null)

@@ -23,13 +23,13 @@ namespace Celeste.Mod.LeashOfMemories.UI
         public override void Added(Scene scene)
         {
             base.Added(scene);
-            Vector2 levelSize = SceneAs<Level>().Session.LevelData.Position;
+            Vector2 levelPos = SceneAs<Level>().Session.LevelData.Position;
             // The right-click action is empty rather than null, because Paw invokes it without a
             // check.
             Add(Handler = new ButtonHandler(OnClick, () => { }, null, null));
             // The handler offset is derived from the level position, the same origin Render draws
             // against.
-            Handler.Offset = -(levelSize / 2) + new Vector2(74, 30);
+            Handler.Offset = -(levelPos / 2) + new Vector2(74, 30);
         }
 
         void OnClick()
@@ -42,12 +42,12 @@ namespace Celeste.Mod.LeashOfMemories.UI
         public override void Render()
         {
             base.Render();
-            Vector2 levelSize = SceneAs<Level>().Session.LevelData.Position;
+            Vector2 levelPos = SceneAs<Level>().Session.LevelData.Position;
             // The button is drawn at twice its level-relative position, while the cost text is not
             // doubled.
-            Button.Draw((Position - levelSize) * 2);
+            Button.Draw((Position - levelPos) * 2);
             int cost = GardaRioModule.Session.MetaState.RerollCost;
-            TextUtils.DrawText(Position - levelSize + new Vector2(148, 55), $"${cost}", Color.Black, Vector2.One, TextUtils.Justification.Center);
+            TextUtils.DrawText(Position - levelPos + new Vector2(148, 55), $"${cost}", Color.Black, Vector2.One, TextUtils.Justification.Center);
         }
     }
 }

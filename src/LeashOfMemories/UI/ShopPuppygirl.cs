@@ -39,11 +39,11 @@ namespace Celeste.Mod.LeashOfMemories.UI
             FluffyFuckingTail.AddLoop("fast", "tail", 0.08f, Enumerable.Range(0,18).Where(x => (x%2 == 1)).ToArray());
             FluffyFuckingTail.Play("idle", false, false);
             Add(FluffyFuckingTail);
-            Vector2 levelSize = SceneAs<Level>().Session.LevelData.Position;
+            Vector2 levelPos = SceneAs<Level>().Session.LevelData.Position;
             // Click actions are empty rather than null, since Paw invokes them unchecked. Only
             // hover matters here.
             Add(Handler = new ButtonHandler(() => { }, () => { }, OnHover, OnUnhover));
-            Handler.Offset = -(levelSize / 2) + new Vector2(72, 32);
+            Handler.Offset = -(levelPos / 2) + new Vector2(72, 32);
         }
 
         void OnHover()

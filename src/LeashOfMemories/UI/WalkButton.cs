@@ -27,7 +27,7 @@ namespace Celeste.Mod.LeashOfMemories.UI
         /// <summary>
         /// Counts Render calls left before the green tint is reset.
         /// </summary>
-        int _i;
+        int _tintFrames;
 
         public WalkButton(PlayerManager manager)
         {
@@ -44,7 +44,7 @@ namespace Celeste.Mod.LeashOfMemories.UI
             {
                 // A click tints the button green for 5 rendered frames, then calls Walk.
                 color = new Color(0, 255, 0);
-                _i = 5;
+                _tintFrames = 5;
                 _manager.Walk();
             }, () => { }, null, null));
             Tag = LeashTags.PixelHud;
@@ -56,12 +56,12 @@ namespace Celeste.Mod.LeashOfMemories.UI
             Button.Draw(pos, Vector2.Zero, color);
             // The reset happens in Render after drawing, so the fade is tied to drawn frames, not
             // time. Until the first Render, color is default transparent black.
-            if (_i == 0)
+            if (_tintFrames == 0)
             {
                 color = Color.White;
             }
             else
-                _i--;
+                _tintFrames--;
 
             // Four black copies offset by one pixel, then white on top, outline the wins counter,
             // which reads against a fixed 5.
