@@ -1,3 +1,4 @@
+using Celeste.Mod.GardaRio;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
 
@@ -19,7 +20,7 @@ internal static class SD46Entities {
 	private static bool onLoadEntity(Level level, LevelData levelData, Vector2 offset, EntityData entityData) {
 		switch (entityData.Name) {
 			case "spinner":
-				if (level.Session.Area.SID == "RivalContest2026/1-Maps/SD46") {
+				if (level.Session.Area.SID == GardaRioModule.AreaSID) {
 					// World Y decreases upward, so spinners above -1300 (for example at -1400) are
 					// red and all others are blue.
 					ThroughCrystalStaticSpinner.Colors color = entityData.Position.Y + offset.Y < -1300 ? ThroughCrystalStaticSpinner.Colors.Red : ThroughCrystalStaticSpinner.Colors.Blue;

@@ -1,3 +1,4 @@
+using Celeste.Mod.GardaRio;
 using System;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework;
@@ -92,7 +93,7 @@ internal static class SD46Hooks {
 	}
 
 	private static void IL_Player_Die(ILContext il) {
-		Logger.Debug("RivalContest2026/SD46", "Applying IL patch for Celeste.Player.orig_Die: add a check for feather invincibility");
+		Logger.Debug(GardaRioModule.LogTag, "Applying IL patch for Celeste.Player.orig_Die: add a check for feather invincibility");
 		var cursor = new ILCursor(il);
 		// The emitted delegate takes the Assists.Invincible value already on the stack together
 		// with the player, and returns the combined flag.
@@ -106,7 +107,7 @@ internal static class SD46Hooks {
 	}
 
 	private static void IL_Level_EnforceBounds(ILContext il) {
-		Logger.Debug("RivalContest2026/SD46", "Applying IL patch for Celeste.Level.EnforceBounds: force a death when falling out of bounds during feather invincibility");
+		Logger.Debug(GardaRioModule.LogTag, "Applying IL patch for Celeste.Level.EnforceBounds: force a death when falling out of bounds during feather invincibility");
 		var cursor = new ILCursor(il);
 		// Each Die call in EnforceBounds gets the flag set right before it; Index++ steps past the
 		// call so the loop does not match the same one again.
@@ -119,7 +120,7 @@ internal static class SD46Hooks {
 	}
 
 	private static void IL_Player_StartStarFly(ILContext il) {
-		Logger.Debug("RivalContest2026/SD46", "Applying IL patch for Celeste.Player.StartStarFly: alter flight time when the feather controller is present");
+		Logger.Debug(GardaRioModule.LogTag, "Applying IL patch for Celeste.Player.StartStarFly: alter flight time when the feather controller is present");
 		var cursor = new ILCursor(il);
 		// The delegate rewrites the value just before it is stored into starFlyTimer.
 		cursor.GotoNext(MoveType.AfterLabel, instr => instr.MatchStfld<Player>("starFlyTimer"));
@@ -128,7 +129,7 @@ internal static class SD46Hooks {
 	}
 
 	private static void IL_Player_StarFlyBegin(ILContext il) {
-		Logger.Debug("RivalContest2026/SD46", "Applying IL patch for Celeste.Player.StarFlyBegin: alter flight time and loop sound effect when the feather controller is present");
+		Logger.Debug(GardaRioModule.LogTag, "Applying IL patch for Celeste.Player.StarFlyBegin: alter flight time and loop sound effect when the feather controller is present");
 		// The controller is looked up once at method entry and kept in a new local, so the timer
 		// and the sound use the same answer.
 		var varHasController = new VariableDefinition(il.Import(typeof(bool)));
@@ -150,7 +151,7 @@ internal static class SD46Hooks {
 	}
 
 	private static void IL_Player_StarFlyCoroutine_MoveNext(ILContext il) {
-		Logger.Debug("RivalContest2026/SD46", "Applying IL patch for MoveNext of Celeste.Player.StarFlyCoroutine: alter flight time when the feather controller is present");
+		Logger.Debug(GardaRioModule.LogTag, "Applying IL patch for MoveNext of Celeste.Player.StarFlyCoroutine: alter flight time when the feather controller is present");
 		var cursor = new ILCursor(il);
 		cursor.GotoNext(MoveType.AfterLabel, instr => instr.MatchStfld<Player>("starFlyTimer"));
 		// This relies on local 1 of MoveNext holding the Player.
@@ -187,7 +188,7 @@ internal static class SD46Hooks {
 	}
 
 	private static void IL_FlyFeather_OnPlayer(ILContext il) {
-		Logger.Debug("RivalContest2026/SD46", "Applying IL patch for Celeste.FlyFeather.OnPlayer: alter respawn time and sound effects when the feather controller is present");
+		Logger.Debug(GardaRioModule.LogTag, "Applying IL patch for Celeste.FlyFeather.OnPlayer: alter respawn time and sound effects when the feather controller is present");
 		var varHasController = new VariableDefinition(il.Import(typeof(bool)));
 		il.Body.Variables.Add(varHasController);
 

@@ -1,3 +1,4 @@
+using Celeste.Mod.GardaRio;
 using System.Collections.Generic;
 
 namespace Celeste.Mod.RivalContest2026.SD46;
@@ -12,7 +13,7 @@ internal sealed class SD46MapDataProcessor : EverestMapDataProcessor {
 
     public override void End() {
         AreaData data = Context.AreaData;
-        if (data is { SID: "RivalContest2026/1-Maps/SD46" }) {
+        if (data is { SID: GardaRioModule.AreaSID }) {
             // This replaces the area's OnLevelBegin; the feather controller is added on every
             // level start, the ambience handler only on the normal side.
             data.OnLevelBegin = level => {
