@@ -22,7 +22,7 @@ public class SpiritJack : Toy
     public override void EffectFunc(Modifier mod, ref GameStateManager state)
     {
         // Get the card; default doesn't work if you've drawn a new card here
-        FaceCard? jack = state[Players.P1]?.Tableau.ToList().Find(f => f.Rank == 11 && f.Suit == Card.Suit.Spirit);
+        FaceCard? jack = state[Players.P1]?.Tableau.ToList().Find(f => f.Rank == Rank && f.Suit == Suit);
         // Matches the UI card whose data equals the Jack found in the tableau. If no UI card
         // matches, the method returns before anything changes.
         Card? original = state.UITableau.Hand.Find(f => f.CardData.Equals(jack));
@@ -105,7 +105,7 @@ public class SpiritKing : Toy
     {
         FaceCard card = state.Player1.Tableau.Peek();
         // Copies a power only when the top card is this Spirit King.
-        if (card.Rank == 13 && card.Suit == Card.Suit.Spirit)
+        if (card.Rank == Rank && card.Suit == Suit)
         {
             FaceCard old = card;
             // ToList lists the stack from the top down, so Last is the card pushed earliest.
@@ -135,7 +135,7 @@ public class SpiritAce : Toy
         FaceCard card = state.Player1.Tableau.Peek();
         // Index 1 is the card just below the top. The Count check means a lone Ace keeps its own
         // power.
-        if (card.Rank == 14 && card.Suit == Card.Suit.Spirit && state.Player1.Tableau.Count > 1)
+        if (card.Rank == Rank && card.Suit == Suit && state.Player1.Tableau.Count > 1)
         {
             FaceCard old = card;
             card.Power = state.Player1.Tableau.ToList()[1].Power;

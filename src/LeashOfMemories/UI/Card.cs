@@ -217,7 +217,7 @@ public class Card : Entity
         // rest and 0.4 rad at the wobble peak.
         Add(_sineWave = new SineWave(0.25f, Calc.NextFloat(Calc.Random) * MathF.PI * 4));
         // This is half the card's 40 by 56 size.
-        Collider = new Hitbox(20, 28, -320, 0);
+        Collider = new Hitbox(WIDTH / 2, HEIGHT / 2, -320, 0);
         Add(new ButtonHandler(OnLeftClick, OnRightClick, OnHover, OnUnHover));
         Add(new Tooltip(this));
 
